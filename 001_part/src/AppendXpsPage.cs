@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Packaging;
+using System.Windows.Xps.Packaging;
+using System.Windows.Xps;
+using System.Windows.Documents;
+using System.Windows;
+using System.IO;
+
+/// <summary>
+/// Joins the source and lead documents into a freshly created target, source pages first.
+/// </summary>
+class AppendXpsPage : XpsUtility
+{
+    public unsafe char * m_targetDocument=null;
+    public unsafe char * m_leadDocument = null;
+    public unsafe char * m_sourceDocument = null;
+
+    protected override unsafe int DoWork()
+    {
+        if (File.Exists(new String(m_targetDocument)))
+        File.Delete(new String(m_targetDocument));
+
+
+        List<string> filesToAppend = new List<string>();
+
+        // List order sets page order in the output: source first, lead after.
+        filesToAppend.Add(new String(m_sourceDocument));
+        filesToAppend.Add(new String(m_leadDocument));
+
+        FixedDocumentSequence xps;
+        XpsDocument destination;
+        Package p = System.IO.Packaging.Package.Open(new String(m_targetDocument), FileMode.Create);
+        destination = new XpsDocument(p);
+        xps = new FixedDocumentSequence();
+        foreach (var file in filesToAppend)
+        {
+            // Each file's documents are added to one sequence, so a single Write produces the
+            // combined package.
+            Module1.AddXPSDocuments(file, xps);
+        }
+
+        XpsDocumentWriter dp = XpsDocument.CreateXpsDocumentWriter(destination);
+        dp.Write(xps);
+        // The destination is closed before the package it wraps, so its parts are flushed before
+        // the file closes.
+        destination.Close();
+        p.Close();
+		return 1;
+    }
+}

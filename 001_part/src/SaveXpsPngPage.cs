@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.IO.Packaging;
+using System.Windows.Xps.Packaging;
+using System.Windows.Xps;
+using System.Windows.Controls;
+using System.Windows;
+using System.Windows.Xps.Serialization;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+
+class SaveXpsPngPage : XpsUtility
+{
+    public string m_fileName = null;
+    public string m_imageFile = null;
+    public int m_imageWidth = 0;
+    public int m_imageHeight = 0;
+    public int m_xDPI = 0;
+    public int m_yDPI = 0;
+    public int m_bUseImageDPI = 0;
+    protected override int DoWork()
+    {
+        BitmapImage bitmap = new BitmapImage();
+        bitmap.BeginInit();
+        bitmap.UriSource = new Uri(m_imageFile);
+        bitmap.EndInit();
+        Image xpsImage = new Image();
+        xpsImage.Source = bitmap;
+
+        if (File.Exists(m_fileName))
+        File.Delete(m_fileName);
+        XpsDocument xpsDoc = new XpsDocument(m_fileName, FileAccess.ReadWrite);
+        XpsDocumentWriter xpsDw = XpsDocument.CreateXpsDocumentWriter(xpsDoc); 
+
+        FixedPage fixedPage = new FixedPage();
+        // With image DPI, pixels become 1/96-inch units: 1500 pixels at 150 DPI give 1500 / 150 *
+        // 96 = 960 wide.
+        if (m_bUseImageDPI != 0)
+        {
+            // convert in PIXELS and use image DPI
+            fixedPage.Width = (double)m_imageWidth / (double)m_xDPI * 96;
+            // A zero m_xDPI or m_yDPI here yields an infinite size; no 150 default is applied in
+            // this class.
+            fixedPage.Height = (double)m_imageHeight / (double)m_yDPI * 96;            
+        }
+        else // convert pixel to PIXELS-1/96
+        {
+            // Without image DPI, each pixel counts as one 1/96-inch unit, so the page matches the
+            // pixel count.
+            fixedPage.Width = (double)m_imageWidth;
+            fixedPage.Height = (double)m_imageHeight;
+
+            xpsImage.Width = (double)m_imageWidth;
+            xpsImage.Height = (double)m_imageHeight;
+            }
+        
+        // scale the image to full page
+        xpsImage.Stretch = Stretch.Fill;
+
+        // The image fills the whole page, so the page size alone decides the printed size.
+        fixedPage.Children.Add(xpsImage);
+        xpsImage.Stretch = Stretch.Fill;
+
+        // The writer serializes the page into the package; closing the document afterwards
+        // completes the file.
+        xpsDw.Write(fixedPage);
+        xpsDoc.Close();
+
+		return 1;
+    }
+}

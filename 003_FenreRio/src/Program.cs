@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using NExcel;
+
+namespace FenreRio
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            Logging log = new Logging();
+            log.Log(LoggingType.LogInfo, "FenreRio (part of the Bulk PDF Extract Process) begins");
+            // Exactly one argument is used: the full path of the Excel file; any extra arguments
+            // are ignored.
+            if( args.Length < 1)
+            {
+                log.Log(LoggingType.LogError, "This program requires one argument, the full path file name of the Excel file to convert.");
+                return; 
+            }
+            if (!System.IO.File.Exists(args[0]))
+            {
+                log.Log(LoggingType.LogError, "The file " + args[0] + " could not be found at the location specified");
+                return;
+            }
+            int docColumn;
+            // Column indexes are zero-based; unparsable settings fall back to column 0 for
+            // documents and 1 for revisions.
+            bool docColumnstatus = int.TryParse(Properties.Settings.Default.DocumentColumnIndex, out docColumn);
+            if (!docColumnstatus)
+            {
+                docColumn = 0;
+            }
+            int revColumn;
+            bool revColumnStatus = int.TryParse(Properties.Settings.Default.RevisionColumnIndex, out revColumn);
+            if (!revColumnStatus)
+            {
+                revColumn = 1;
+            }
+            Workbook workbook = null;
+            List<DocumentAndRevision> mData = new List<DocumentAndRevision>();
+            try
+            {
+                workbook = Workbook.getWorkbook(args[0]);
+                Sheet firstSheet = workbook.Sheets[0];  // assume the first Worksheet contains the data
+                int numrows = firstSheet.Rows;
+
+                // Reading stops at the first row whose document or revision cell is empty, so rows
+                // after a gap are never read.
+                for (int n = 1; n < numrows; n++)
+                { // row 0 is header, so start at 1
+                    Cell a1 = firstSheet.getCell(docColumn, n);
+                    if (a1.Contents == null || a1.Contents.Length < 1)
+                    {// we've processed all excel rows, stop
+                        break;
+                    }
+                    Cell b1 = firstSheet.getCell(revColumn, n);
+                    if (b1.Contents == null || b1.Contents.Length < 1)
+                    {
+                        break;
+                    }
+                    DocumentAndRevision dar = new DocumentAndRevision(a1.Contents, b1.Contents);
+                    mData.Add(dar);
+                }
+
+                // The output sits beside the input with the extension swapped, e.g.
+                // C:\data\list.xls becomes C:\data\list.xml. A path without a dot makes
+                // LastIndexOf return -1 and Substring throw, which the catch below logs.
+                string xmlFileName = args[0].Substring(0, args[0].LastIndexOf('.')) + ".xml";
+                System.IO.FileStream sw = new System.IO.FileStream(xmlFileName, System.IO.FileMode.Create,
+                    System.IO.FileAccess.Write, System.IO.FileShare.None);
+                System.IO.StreamWriter writer = new System.IO.StreamWriter(sw);
+                // The declaration and root opening tag share the first line; the closing tag is
+                // written only if no exception occurs first.
+                writer.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<PDF_Group>");
+                for (int i = 0; i < mData.Count; i++)
+                {
+                    DocumentAndRevision dar = (DocumentAndRevision)mData[i];
+                    log.Log(LoggingType.LogInfo, "Writing document and revision [" + dar.DocNumber + ":" + dar.RevisionNumber + "] to XML file " + xmlFileName );
+                    writer.WriteLine(dar.getAsXML());
+                }
+
+                writer.WriteLine("</PDF_Group>");
+                writer.Flush();
+                writer.Close();
+                sw.Close();
+            }
+            catch (Exception exc)
+            {
+                log.Log(LoggingType.LogError, "Error while executing program: " + exc.Message);
+            }
+            log.Log(LoggingType.LogInfo, "FenreRio (part of the Bulk PDF Extract Process) ends");
+        }
+    }
+}

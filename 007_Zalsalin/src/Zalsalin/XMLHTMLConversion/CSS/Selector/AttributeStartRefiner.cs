@@ -1,0 +1,34 @@
+using System;
+using System.Xml;
+
+namespace Zalsalin.XMLHTMLConversion.CSS.Selector
+{
+    public class AttributeStartRefiner : BaseRefiningSelector
+    {
+        private string attributeName;
+        private string attributeValue;
+
+        public AttributeStartRefiner(string _attributeName, string _attributeValue)
+        {
+            this.attributeName = _attributeName;
+            this.attributeValue = _attributeValue;
+        }
+        
+        public override bool IsElementSelected(XmlElement element)
+        {
+            XmlAttribute attr = element.GetAttributeNode(this.attributeName);
+            if (attr != null)
+            {
+                string[] list = attr.Value.Split("-".ToCharArray());
+                if (list.Length > 0)
+                {
+                    if (list[0].Trim() == this.attributeValue)
+                    {
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+    }
+}

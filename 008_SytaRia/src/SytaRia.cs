@@ -1,0 +1,73 @@
+using System.IO;
+using ICSharpCode.SharpZipLib.GZip;
+using ICSharpCode.SharpZipLib.Core;
+using System.Runtime.InteropServices;
+
+
+namespace SytaRia
+{
+    /// <summary>
+    /// With no class interface generated, COM clients reach only the IGUnZip members, so new
+    /// methods must be added to that interface too.
+    /// </summary>
+    [ClassInterface(ClassInterfaceType.None)]
+    public class ZalsalinGUnzip : IGUnZip
+    {
+        public string xyz;
+        public ZalsalinGUnzip()
+        {
+            xyz = "hi";
+        }
+        public string Test()
+        {
+            return "Hello from SytaRia";
+        }
+        public string Why()
+        {
+            return "hello from decompress";
+        }
+        /// <summary>
+        /// Success returns an empty string and failure a message, so scripting callers test the
+        /// result for emptiness.
+        /// </summary>
+        public string Unzip(string inputFileAndPath, string outputFileAndPath)
+        {
+            //Open input file check existence
+            if (File.Exists(inputFileAndPath))
+            {
+                using (Stream inStream = new GZipInputStream(File.OpenRead(inputFileAndPath)))
+                {
+                    // Opening output File
+                    using (FileStream outStream = File.Create(outputFileAndPath))
+                    {
+                        byte[] cloutBuffer = new byte[4096];
+                        StreamUtils.Copy(inStream, outStream, cloutBuffer);
+                    }
+                }
+                //Test output file exists
+                if (!File.Exists(outputFileAndPath))
+                {
+                    // A failing File.Create throws before this check, so this message only covers
+                    // an output that vanishes after copying.
+                    return "Could not create output file: " + outputFileAndPath;
+                }
+            }
+            else
+            {
+                return "Could not find input file: " + inputFileAndPath;
+            }
+            return "";
+        }
+    }
+    // Declare the Interface for the COM object.
+    public interface IGUnZip
+    {
+        // The string will let us know if the test was successful.
+        string Test();
+        string Why();
+        /// <summary>
+        /// Keep these in this order, since COM clients may bind to interface slots by position.
+        /// </summary>
+        string Unzip(string inputFileAndPath, string outputFileAndPath);
+    }
+}

@@ -1,0 +1,7 @@
+namespace RalvaRio
+{
+    public interface ICheckWellFormed
+    {
+        string WellFormedCheck(string xml, string ignoreTags);
+    }
+}
