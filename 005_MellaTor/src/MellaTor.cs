@@ -47,7 +47,7 @@ namespace MellaTor
             string strResults = "";
             // The helper's error text is discarded, so a comparison failure and a comparison that
             // yields no result both return an empty string.
-            if (this.impl.CompareStrings(ancestor, descendant, out strResults, out errors) == false)
+            if (this.impl.CompareStrings(ancestor, descendant, ref strResults, ref errors) == false)
             {
                 return "";
             }
@@ -65,7 +65,7 @@ namespace MellaTor
             // The result is pipe-delimited as operation|node or operation|node|info. The third
             // field is added only when additionalInfo is non-empty, so callers must accept two or
             // three fields.
-            bool ret = this.impl.GetNextChangeInfo(conversionFullPathFileName, out operationStr, out nodeChanged, out additionalInfo, out errors);
+            bool ret = this.impl.GetNextChangeInfo(conversionFullPathFileName, ref operationStr, ref nodeChanged, ref additionalInfo, ref errors);
             if(ret == true)
             {
                 if (additionalInfo.Length > 0)
@@ -112,7 +112,7 @@ namespace MellaTor
             string strResults = "";
             string errors = "";
 
-            this.impl.CompareRevisions(ancestorXMLFileName, descendantXMLFileName, entityMapFileName, cssFileName, conversionFileName, out strResults, out errors);            
+            this.impl.CompareRevisions(ancestorXMLFileName, descendantXMLFileName, entityMapFileName, cssFileName, conversionFileName, ref strResults, ref errors);            
             
             // Errors take precedence, so results produced alongside an error are never returned.
             // Every failure string starts with "Error - ", which callers can test for.
@@ -161,7 +161,7 @@ namespace MellaTor
             {
                 // This catches exceptions thrown by the helper and returns them as false plus an
                 // error message, so no exception crosses the COM boundary.
-                return this.impl.GenerateHtmlFileComplete(xmlFullPathFileName, cssFullPathFileName, conversionFullPathFileName, out outputFullPathHtmlFileName, out tarFullPathFileName, out errors);
+                return this.impl.GenerateHtmlFileComplete(xmlFullPathFileName, cssFullPathFileName, conversionFullPathFileName, ref outputFullPathHtmlFileName, ref tarFullPathFileName, ref errors);
             }
             catch (Exception ex)
             {
@@ -196,7 +196,7 @@ namespace MellaTor
             {
                 // The out parameters are filled by the helper. If it throws, extractedfiles keeps
                 // the caller's value and only errors is overwritten.
-                return this.impl.ExtractFromTarFile(tarFileName, out extractedfiles, out errors);
+                return this.impl.ExtractFromTarFile(tarFileName, ref extractedfiles, ref errors);
             }            
             catch (Exception ex)
             {

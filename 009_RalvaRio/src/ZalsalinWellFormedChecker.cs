@@ -99,7 +99,7 @@ namespace RalvaRio
                     var c = xml[i];
                     if (Char.IsWhiteSpace(c))
                     {
-                        return i;
+                        return index;
                     }
                 }
 

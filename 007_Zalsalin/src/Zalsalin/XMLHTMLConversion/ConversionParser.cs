@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Xml;
+using BralaRen.Compare;
 
 namespace Zalsalin.XMLHTMLConversion
 {

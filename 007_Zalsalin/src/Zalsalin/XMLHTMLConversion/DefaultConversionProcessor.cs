@@ -2,8 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Text;
 using System.Xml;
-using Zalsalin.Library;
-using Zalsalin.Systems;
 using Zalsalin.XMLHTMLConversion.CSS;
 using Zalsalin.XMLHTMLConversion.CSS.Selector;
 

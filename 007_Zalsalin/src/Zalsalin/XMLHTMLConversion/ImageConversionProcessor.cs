@@ -2,9 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Text;
 using System.Xml;
-using Zalsalin.Systems;
 using System.IO;
-using Zalsalin.Library;
 
 namespace Zalsalin.XMLHTMLConversion
 {

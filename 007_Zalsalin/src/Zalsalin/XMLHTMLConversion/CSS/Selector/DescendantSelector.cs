@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Xml;
-using Zalsalin.Library;
 using Zalsalin.XMLHTMLConversion;
 using Zalsalin.XMLHTMLConversion.CSS;
 
