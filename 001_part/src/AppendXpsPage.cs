@@ -16,6 +16,10 @@ class AppendXpsPage : XpsUtility
     public unsafe char * m_leadDocument = null;
     public unsafe char * m_sourceDocument = null;
 
+    public AppendXpsPage() : base(-9)
+    {
+    }
+
     protected override unsafe int DoWork()
     {
         if (File.Exists(new String(m_targetDocument)))

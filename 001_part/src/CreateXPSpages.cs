@@ -18,6 +18,10 @@ class CreateXPSpages:XpsUtility
     public unsafe char* m_origDocument = null;
     public int m_pageNumber = 0;
 
+    public CreateXPSpages() : base(-9)
+    {
+    }
+
     protected override unsafe int DoWork()
     {
         Package target;

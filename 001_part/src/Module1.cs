@@ -162,6 +162,94 @@ internal class Module1
 		return 1;
 	}
 
+	/// <summary>
+	/// Sends every page of the original through the collator, numbered from 1 across all its
+	/// documents; at pageNumber the lead document's page(s) go out in its place. Returns 1, or
+	/// the first failure code of a page.
+	/// </summary>
+	internal unsafe static int AddXPSDocument(char* leadDocument, char* origDocument, int pageNumber, SerializerWriterCollator collator)
+	{
+		int result = 1;
+		int pn = 0;
+		XpsDocument origXps = new XpsDocument(new string(origDocument), FileAccess.Read);
+		XpsDocument leadXps = new XpsDocument(new string(leadDocument), FileAccess.Read);
+		try
+		{
+			foreach (DocumentReference origRef in origXps.GetFixedDocumentSequence().References)
+			{
+				foreach (PageContent origPage in origRef.GetDocument(false).Pages)
+				{
+					++pn;
+					if (pn != pageNumber)
+					{
+						result = AddPageContent(origPage, collator, result);
+						continue;
+					}
+					foreach (DocumentReference leadRef in leadXps.GetFixedDocumentSequence().References)
+					{
+						foreach (PageContent leadPage in leadRef.GetDocument(false).Pages)
+						{
+							result = AddPageContent(leadPage, collator, result);
+						}
+					}
+				}
+			}
+		}
+		finally
+		{
+			leadXps.Close();
+			origXps.Close();
+		}
+		return result;
+	}
+
+	private static int AddPageContent(PageContent pageContent, SerializerWriterCollator collator, int result)
+	{
+		FixedPage fixedPage = null;
+		int ret = GetXpsFixedPage(ref fixedPage, pageContent);
+		if (ret == 1)
+		{
+			ret = AddXpsFixedPage(fixedPage, collator);
+		}
+		return result == 1 ? ret : result;
+	}
+
+	/// <summary>
+	/// Writes the markup of a page that the image fills: with bUseImageDPI the page is the pixel
+	/// size / DPI * 96, else the pixel count, in 1/96-inch units.
+	/// </summary>
+	internal static void WritePageContent(global::System.Xml.XmlWriter xmlWriter, XpsImage image, int width, int height, int xDPI, int yDPI, int bUseImageDPI)
+	{
+		double pageWidth = width;
+		double pageHeight = height;
+		if (bUseImageDPI != 0)
+		{
+			pageWidth = (double)width / (double)xDPI * 96;
+			pageHeight = (double)height / (double)yDPI * 96;
+		}
+		global::System.Globalization.CultureInfo invariant = global::System.Globalization.CultureInfo.InvariantCulture;
+		string w = pageWidth.ToString(invariant);
+		string h = pageHeight.ToString(invariant);
+		string box = "0,0," + w + "," + h;
+		xmlWriter.WriteStartElement("FixedPage", "http://schemas.microsoft.com/xps/2005/06");
+		xmlWriter.WriteAttributeString("Width", w);
+		xmlWriter.WriteAttributeString("Height", h);
+		xmlWriter.WriteAttributeString("xml", "lang", null, "und");
+		xmlWriter.WriteStartElement("Path");
+		xmlWriter.WriteAttributeString("Data", "M 0,0 L " + w + ",0 " + w + "," + h + " 0," + h + " z");
+		xmlWriter.WriteStartElement("Path.Fill");
+		xmlWriter.WriteStartElement("ImageBrush");
+		xmlWriter.WriteAttributeString("ImageSource", image.Uri.ToString());
+		xmlWriter.WriteAttributeString("Viewbox", box);
+		xmlWriter.WriteAttributeString("ViewboxUnits", "Absolute");
+		xmlWriter.WriteAttributeString("Viewport", box);
+		xmlWriter.WriteAttributeString("ViewportUnits", "Absolute");
+		xmlWriter.WriteEndElement();
+		xmlWriter.WriteEndElement();
+		xmlWriter.WriteEndElement();
+		xmlWriter.WriteEndElement();
+	}
+
 	internal unsafe static int CreateXPSStreamPages(char* targetDocument, char* leadDocument, char* sourceDocument)
 	{
 		AppendXpsPage appendXpsPage = new AppendXpsPage();

@@ -13,6 +13,11 @@ class RemoveXpsPage : XpsUtility
 {
     public string m_FileName = null;
     public int m_pageToRemove = 0;
+
+    public RemoveXpsPage() : base(-9)
+    {
+    }
+
     protected override int DoWork()
     {
         Package package = Package.Open(m_FileName, FileMode.Open, FileAccess.ReadWrite);

@@ -20,6 +20,11 @@ class SaveXpsPngPage : XpsUtility
     public int m_xDPI = 0;
     public int m_yDPI = 0;
     public int m_bUseImageDPI = 0;
+
+    public SaveXpsPngPage() : base(-9)
+    {
+    }
+
     protected override int DoWork()
     {
         BitmapImage bitmap = new BitmapImage();
@@ -39,11 +44,16 @@ class SaveXpsPngPage : XpsUtility
         // 96 = 960 wide.
         if (m_bUseImageDPI != 0)
         {
+            // A zero DPI counts as 150, as in XpsSaveJpgPage.
+            if (m_xDPI == 0)
+                m_xDPI = 150;
+            if (m_yDPI == 0)
+                m_yDPI = 150;
             // convert in PIXELS and use image DPI
             fixedPage.Width = (double)m_imageWidth / (double)m_xDPI * 96;
-            // A zero m_xDPI or m_yDPI here yields an infinite size; no 150 default is applied in
-            // this class.
             fixedPage.Height = (double)m_imageHeight / (double)m_yDPI * 96;            
+            xpsImage.Width = fixedPage.Width;
+            xpsImage.Height = fixedPage.Height;
         }
         else // convert pixel to PIXELS-1/96
         {

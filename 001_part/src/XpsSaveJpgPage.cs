@@ -15,6 +15,10 @@ class XpsSaveJpgPage : XpsUtility
     public int m_yDPI = 0;
     public int m_bUseImageDPI = 0;
 
+    public XpsSaveJpgPage() : base(-9)
+    {
+    }
+
     protected override int DoWork()
     {
         // The package is opened ReadWrite, so an existing file would otherwise be reused rather

@@ -119,6 +119,13 @@ partial class XpsInfo : XpsUtility
     public String               m_pszFile;
     public int                  m_pageNumber;
 
+    unsafe public XpsInfo(Int32* pnWidth, Int32* pnHeight, Int32* pnTotalPages) : base(-9)
+    {
+        m_pImageWidth   = pnWidth;
+        m_pImageHeight  = pnHeight;
+        m_pTotalPages   = pnTotalPages;
+    }
+
     unsafe protected override Int32 DoWork()
     {
         // Pages are numbered from 1 across every document in the sequence; with three pages in the
@@ -167,6 +174,11 @@ partial class XpsLoad : XpsUtility
     public double               m_XResFactor;
     public double               m_YResFactor;
     public int                  m_pageNumber;
+
+    public XpsLoad() : base(-9)
+    {
+    }
+
     protected override Int32 DoWork()
     {
         XpsDocument         xpsDocument     = new XpsDocument(m_pszFile, FileAccess.Read);
