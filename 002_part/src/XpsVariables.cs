@@ -155,8 +155,11 @@ partial class XPSVariables
             // array.
             FontFamily family = new FontFamily(new string((char*)&pFont->lfFaceName));
             text.FontFamily = family;
-            // lfHeight is used as the WPF font size without conversion.
-            text.FontSize = pFont->lfHeight;
+            // LOGFONT usually holds a negative (character) height; 0 keeps the default size.
+            if (pFont->lfHeight != 0)
+            {
+                text.FontSize = Math.Abs(pFont->lfHeight);
+            }
             AddFontStyle(text, pFont);
         }
 
@@ -206,7 +209,8 @@ partial class XPSVariables
     }
 
     /// <summary>
-    /// A null pen gives a shape with no outline. The pen width is taken from lopnWidth.x only.
+    /// A null pen gives a shape with no outline. The pen width is taken from lopnWidth.x only; a
+    /// width of 0 is one pixel, as in GDI.
     /// </summary>
     unsafe void SetPenStyle(System.Windows.Shapes.Shape shape, tagLOGPEN* pPen)
     { 
@@ -216,7 +220,7 @@ partial class XPSVariables
             return;
         }
 
-        shape.StrokeThickness = pPen->lopnWidth.x;
+        shape.StrokeThickness = pPen->lopnWidth.x == 0 ? 1 : pPen->lopnWidth.x;
         DoubleCollection d;
 
         /// Set pen color
@@ -381,7 +385,7 @@ partial class XPSVariables
                     vBrush.ViewportUnits = BrushMappingMode.Absolute;
                     vBrush.Visual = rectangleHolder;
                     break;
-                case 2: //forward diagonal HS_FDIAGONAL
+                case 2: //forward diagonal HS_FDIAGONAL, down from left to right
                     view.X = 0;
                     view.Y = 0;
                     view.Width = 1;
@@ -393,10 +397,10 @@ partial class XPSVariables
                     Canvas.SetTop(pl, 0);
                     Canvas.SetLeft(pl, 0);
                     Pt.X = 0;
-                    Pt.Y = (double)1;
+                    Pt.Y = 0;
                     polylinePoints.Add(Pt);
                     Pt.X = (double)1;
-                    Pt.Y = 0;
+                    Pt.Y = (double)1;
                     polylinePoints.Add(Pt);
                     pl.Points = polylinePoints;
                     rectangleHolder.Children.Add(pl);
@@ -407,7 +411,7 @@ partial class XPSVariables
                     vBrush.ViewportUnits = BrushMappingMode.Absolute;
                     vBrush.Visual = rectangleHolder;
                     break;
-                case 3: //backward diagonal HS_BDIAGONAL
+                case 3: //backward diagonal HS_BDIAGONAL, up from left to right
                     view.X = 0;
                     view.Y = 0;
                     view.Width = 1;
@@ -419,10 +423,10 @@ partial class XPSVariables
                     Canvas.SetTop(pl, 0);
                     Canvas.SetLeft(pl, 0);
                     Pt.X = 0;
-                    Pt.Y = 0;
+                    Pt.Y = (double)1;
                     polylinePoints.Add(Pt);
                     Pt.X = (double)1;
-                    Pt.Y = (double)1;
+                    Pt.Y = 0;
                     polylinePoints.Add(Pt);
                     pl.Points = polylinePoints;
                     rectangleHolder.Children.Add(pl);
@@ -534,8 +538,8 @@ partial class XPSVariables
         width = uXRadius * 2;
         height = uYRadius * 2;
 
-        thickness.Left = (uint)(pCenter->x - (int)uXRadius);
-        thickness.Top = (uint)(pCenter->y - (int)uYRadius);
+        thickness.Left = pCenter->x - (double)uXRadius;
+        thickness.Top = pCenter->y - (double)uYRadius;
 
         e.Margin = thickness;
         e.Width = width;
