@@ -212,7 +212,7 @@ namespace ValviVia
                     // If no row is returned, or the value is empty or not an integer,
                     // maxProcessors stays at 3. Parsed values are clamped: for example, 7 becomes
                     // 3, 0 or -2 becomes 1, and 2 stays 2.
-                    if (reader.Read())
+                    if (reader.Read() && !reader.IsDBNull(0))
                     {
                         string s = reader.GetString(0);
                         if (s != null && s.Length > 0)
@@ -393,8 +393,8 @@ namespace ValviVia
         }
 
         /// <summary>
-        /// Shutdown needs an empty general queue and every processor queue empty. WaitQueues are
-        /// not checked here. When the answer is yes, the acknowledger and every processor are told
+        /// Shutdown needs an empty general queue and every processor queue and WaitQueue empty.
+        /// When the answer is yes, the acknowledger and every processor are told
         /// to stop before the loop ends.
         /// </summary>
         private bool OKToShutdown()
@@ -415,6 +415,13 @@ namespace ValviVia
                             logger.WriteToLogFile("info.Queue.Count=" + info.Queue.Count, Logging.LogLevel.debug);
 
                             if (info.Queue.Count > 0)
+                            {
+                                ok = false;
+                            }
+                        }
+                        lock (info.WaitQueue)
+                        {
+                            if (info.WaitQueue.Count > 0)
                             {
                                 ok = false;
                             }

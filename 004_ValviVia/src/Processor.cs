@@ -403,7 +403,7 @@ namespace ValviVia
 						    textReader.Dispose();
                         }
                     // record change...
-                    if (change && lines.Count != 0)
+                    if (change)
                     {
                         // here's the delete...
                         using (TextWriter pw = new StreamWriter(queueFile, false))
