@@ -454,13 +454,12 @@ namespace BralaRen.Compare
                     nextIndex = xml.IndexOf(";", index);
 
                     // If this ampersand has no closing semicolon, this is a bad entry.
-                    // Change it to an ampersand and get out of here.
+                    // Change it to an ampersand and go on with the next one.
                     if (nextIndex == -1)
                     {
-                        // With no ';' anywhere after this point, only the current '&' is escaped
-                        // and the scan stops, so any later ampersands stay unescaped.
                         xml = xml.Substring(0, index) + "&amp;" + xml.Substring(index + 1);
-                        break;
+                        index = xml.IndexOf("&", index + 5);
+                        continue;
                     }
 
                     // Get the entity string.

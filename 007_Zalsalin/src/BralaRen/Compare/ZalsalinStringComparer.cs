@@ -23,6 +23,11 @@ namespace BralaRen.Compare
                     if (comparedWord.Word != null &&
                         comparedWord.Word.Length > 0)
                     {
+                        // Groups after the first are separated by a space, as in the string comparisons.
+                        if (i > 0)
+                        {
+                            oldTextNode.ParentNode.InsertBefore(oldTextNode.OwnerDocument.CreateTextNode(" "), oldTextNode);
+                        }
                         switch (comparedWord.Origin)
                         {
                             case WordOrigin.Old:
@@ -39,15 +44,7 @@ namespace BralaRen.Compare
                                 changedAttribute.Value = "yes";
                                 newElement.Attributes.Append(changedAttribute);
 
-                                XmlText text;
-                                if (i > 0)
-                                {
-                                    text = oldTextNode.OwnerDocument.CreateTextNode(comparedWord.Word);
-                                }
-                                else
-                                {
-                                    text = oldTextNode.OwnerDocument.CreateTextNode(comparedWord.Word);
-                                }
+                                XmlText text = oldTextNode.OwnerDocument.CreateTextNode(comparedWord.Word);
                                 newElement.InsertBefore(text, newElement.FirstChild);
                                 oldTextNode.ParentNode.InsertBefore(newElement, oldTextNode);
                                 break;
@@ -341,7 +338,7 @@ namespace BralaRen.Compare
             int value2Offset = 0;
 
             // iterate through the arrays and make changes back to new based on changes
-            for (int i = 0; i < Math.Max(DataA.modified.Length, DataB.modified.Length); i++)
+            for (int i = 0; i < DataA.Length + DataB.Length; i++)
             {
                 bool foundStringIndex1 = false;
                 bool foundStringIndex2 = false;

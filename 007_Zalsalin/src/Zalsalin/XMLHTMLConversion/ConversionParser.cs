@@ -138,9 +138,13 @@ namespace Zalsalin.XMLHTMLConversion
             if (xmlNode != null && xmlNode.NodeType == System.Xml.XmlNodeType.Element)
             {
                 System.Xml.XmlElement xmlElement = (System.Xml.XmlElement)xmlNode;
-                newConvertItem.Xml = xmlElement.InnerText;
-                // Parent names are read from under the xml node, not from the conversion element
-                // itself.
+                // The name is the xml node's own text. Parent names are read from its parent child
+                // elements, not from the conversion element itself.
+                newConvertItem.Xml = "";
+                foreach (XmlNode textNode in xmlElement.SelectNodes("text()"))
+                {
+                    newConvertItem.Xml += textNode.Value;
+                }
                 XmlNodeList parentList = xmlElement.SelectNodes("./parent");
                 if (parentList != null)
                 {

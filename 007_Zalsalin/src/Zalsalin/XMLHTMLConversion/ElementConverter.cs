@@ -479,7 +479,7 @@ namespace Zalsalin.XMLHTMLConversion
                 itemReturn = itemFound;
             }
 
-            return foundXml;
+            return itemFound != null;
 
 
 

@@ -30,9 +30,8 @@ namespace Zalsalin.XMLHTMLConversion
                     string line;
                     while ((line = sr.ReadLine()) != null)
                     {
-                        // ReadLine drops the line breaks, so lines are joined with no separator.
-                        // Two words on separate lines end up run together.
-                        sb.Append(line);
+                        // ReadLine drops the line breaks, so one is put back between lines.
+                        sb.Append(line).Append('\n');
                     }
                     myHTML = sb.ToString();
                 }
@@ -64,12 +63,10 @@ namespace Zalsalin.XMLHTMLConversion
         // The src doesn't have a closing quote, so we need to add that, so that when we parse the attribs it all works out.
         public static string RepairAttributeQuotes(string html)
         {
-            // Matches from a '<' up to an '=' that is not followed by a double quote, where no '>'
-            // or quote comes in between. Only the first attribute of a tag can match, because the
-            // match cannot cross an earlier quote. A single-quoted value is still wrapped in extra
-            // quotes.
-            Regex r = new Regex(@"<([^"">]+)=(?!"")", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-            Regex r2 = new Regex(@"[ |>|/]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            // Matches from a '<' up to an '=' that is not followed by a quote, where no '>' or quote
+            // comes in between, so a value already in double or single quotes is left alone.
+            Regex r = new Regex(@"<([^""'>]+)=(?![""'])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            Regex r2 = new Regex(@" |/?>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             Match m = r.Match(html);
             while (m.Success)
             {
@@ -78,9 +75,9 @@ namespace Zalsalin.XMLHTMLConversion
                 Match m2 = r2.Match(after);
                 if (m2.Success)
                 {
-                    // The closing quote goes before the first space, '|', '>' or '/' in the value.
-                    // A value containing '/', such as a URL, is cut at its first slash.
-                    after = after.Substring(0, m2.Index + m2.Length - 1) + "\"" + after.Substring(m2.Index + m2.Length - 1);
+                    // The closing quote goes before the first space, '>' or '/>' after the value,
+                    // so a value containing '/', such as a URL, is kept whole.
+                    after = after.Substring(0, m2.Index) + "\"" + after.Substring(m2.Index);
                 }
                 html = before + "\"" + after;
                 // Searches again from the start of the text after every insertion. The loop ends

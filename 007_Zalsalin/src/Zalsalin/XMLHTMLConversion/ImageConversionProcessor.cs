@@ -136,13 +136,13 @@ namespace Zalsalin.XMLHTMLConversion
 				ele.RemoveChild(altField);
 			}
 			html.Append(converter.GetStyleClass(ele));
-			html.Append(">");
 
 			NextChangeConversion nextChangeConverter = converter.GetNextChangeConverter();
 			if (nextChangeConverter != null)
 			{
 				html.Append(nextChangeConverter.ConvertNextChange(ele));
 			}
+			html.Append(">");
 
 			return html.ToString();
 		}

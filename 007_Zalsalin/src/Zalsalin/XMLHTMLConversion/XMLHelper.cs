@@ -347,6 +347,10 @@ namespace Zalsalin.XMLHTMLConversion
             {
                 string carriageReturn = "\x0D\x0D\x0A";
                 string entityID = element.GetAttribute(ComparisonUtilities.zalsalinElementIDType);
+                if (string.IsNullOrEmpty(entityID))
+                {
+                    entityID = element.GetAttribute(ComparisonUtilities.zalsalinElementIDType.ToLower());
+                }
                 if (!string.IsNullOrEmpty(entityID))
                 {
                     XmlNode nextSibling = element.NextSibling;
@@ -366,6 +370,10 @@ namespace Zalsalin.XMLHTMLConversion
                         {
                             XmlElement nextElement = (XmlElement)nextSibling;
                             string nextID = nextElement.GetAttribute(ComparisonUtilities.zalsalinElementIDType);
+                            if (string.IsNullOrEmpty(nextID))
+                            {
+                                nextID = nextElement.GetAttribute(ComparisonUtilities.zalsalinElementIDType.ToLower());
+                            }
                             if (!string.IsNullOrEmpty(nextID) && nextID.Equals(entityID))
                             {
                                 // The children are copied into a list first, because AppendChild
@@ -473,11 +481,11 @@ namespace Zalsalin.XMLHTMLConversion
                     doc.OptionOutputAsXml = true;
                     doc.Save(htmlFullPathFileName + ".XML");
                     XmlDocument changedXmlDoc = HtmlToXmlConverter.ConvertHTMLFileToXMLFile(htmlFullPathFileName + ".XML", ref errors);
-                    changedXmlDoc.Load(htmlFullPathFileName + ".XML");
                     if (changedXmlDoc == null)
                     {
                         return "Error in Zalsalin.XMLHTMLConversion.XMLHelper.UpdateXMLFromHTML: " + errors;
                     }
+                    changedXmlDoc.Load(htmlFullPathFileName + ".XML");
                     HtmlToXmlConverter.ConvertHTMLEntitiesToText(ref changedXmlDoc);
                     Hashtable sourceIDs = new Hashtable();
                     // Source elements are found through the review-ID processing instructions
@@ -681,8 +689,8 @@ namespace Zalsalin.XMLHTMLConversion
         /// <summary>
         /// Compares the children of a descendant element with the ancestor element it was matched
         /// to. Elements recurse through ProcessComparisonElement. Text is matched by the same child
-        /// index in the ancestor. Text whose ancestor node at that index is not text gets wrapped
-        /// in an add tag.
+        /// index in the ancestor. Text whose ancestor node at that index is not text, or that lies
+        /// beyond the ancestor's children, gets wrapped in an add tag.
         /// </summary>
         private bool CompareChildNodes(XmlElement descendantDocElement, XmlDocument descendantDoc, XmlElement ancestorElement, XmlDocument ancestorDoc, ref string errors)
         {
@@ -724,7 +732,8 @@ namespace Zalsalin.XMLHTMLConversion
                         }
                     case XmlNodeType.Text:
                         {
-                            // Text at an index beyond the ancestor's child count is left unmarked.
+                            // Text at an index beyond the ancestor's child count is new, so it is
+                            // wrapped in an add tag.
                             if (ancestorElement.ChildNodes.Count > nChild)
                             {
                                 XmlNode ancestorChildNode = ancestorElement.ChildNodes[nChild];
@@ -744,6 +753,12 @@ namespace Zalsalin.XMLHTMLConversion
                                     // where the text used to be.
                                     inserted.InsertBefore(descendantDocElement.RemoveChild(child), inserted.FirstChild);
                                 }
+                            }
+                            else
+                            {
+                                XmlElement inserted = descendantDoc.CreateElement(ComparisonUtilities.zalsalinCompareAddTag);
+                                descendantDocElement.InsertBefore(inserted, child);
+                                inserted.InsertBefore(descendantDocElement.RemoveChild(child), inserted.FirstChild);
                             }
                             break;
                         }
@@ -831,16 +846,15 @@ namespace Zalsalin.XMLHTMLConversion
                     descendantDocElement.ParentNode.NodeType == XmlNodeType.Element)
                 {
                     XmlElement parentEle = (XmlElement)descendantDocElement.ParentNode;
-                    // nIndex is the position of the first same-named untracked sibling in the
-                    // descendant parent. The same position is used in the ancestor parent when no
-                    // untracked-value match is found.
+                    // nIndex is this element's own position in the descendant parent. The same
+                    // position is used in the ancestor parent when no untracked-value match is found.
                     int nIndex = -1;
                     for (int n = 0; n < parentEle.ChildNodes.Count; n++)
                     {
                         if (parentEle.ChildNodes[n].NodeType == XmlNodeType.Element)
                         {
                             XmlElement childEle = (XmlElement)parentEle.ChildNodes[n];
-                            if (childEle.Name == descendantDocElement.Name)
+                            if (childEle == descendantDocElement)
                             {
                                 string bugid = childEle.GetAttribute(ComparisonUtilities.zalsalinEntityIDType);
                                 if (string.IsNullOrEmpty(bugid))
@@ -1263,7 +1277,7 @@ namespace Zalsalin.XMLHTMLConversion
                                             deletedElementAdd.AppendChild(descendantElement.OwnerDocument.ImportNode(matchChild, true));
                                             // This is the fallback when no anchor is found. The
                                             // copy goes after the node at the same index n, or
-                                            // first when the descendant has fewer children than
+                                            // last when the descendant has fewer children than
                                             // that.
                                             if (n < descendantElement.ChildNodes.Count)
                                             {
@@ -1271,7 +1285,7 @@ namespace Zalsalin.XMLHTMLConversion
                                             }
                                             else
                                             {
-                                                descendantElement.InsertBefore(deletedElementAdd, descendantElement.FirstChild);
+                                                descendantElement.AppendChild(deletedElementAdd);
                                             }
                                         }
                                     }

@@ -34,7 +34,7 @@ namespace Zalsalin.XMLHTMLConversion.CSS
                     string line;
                     while ((line = streamReader.ReadLine()) != null)
                     {
-                        builder.Append(line);
+                        builder.Append(line).Append('\n');
                     }
                     content = builder.ToString();
                 }
@@ -87,12 +87,12 @@ namespace Zalsalin.XMLHTMLConversion.CSS
             bool inComment = false;
             string removeList = "\n\r\t";
 
-            for (int i = 0; i < input.Length - 1; ++i)
+            for (int i = 0; i < input.Length; ++i)
             {
                 //strings are broken down one character at a time
                 if (inComment)
                 {
-                    if ((input[i] == '*') && (input[i + 1] == '/'))
+                    if ((input[i] == '*') && (i + 1 < input.Length) && (input[i + 1] == '/'))
                     {
                         inComment = false;
                         ++i; //skip next chracter
@@ -100,7 +100,7 @@ namespace Zalsalin.XMLHTMLConversion.CSS
                 }
                 else
                 {
-                    if ((input[i] == '/') && (input[i + 1] == '*'))
+                    if ((input[i] == '/') && (i + 1 < input.Length) && (input[i + 1] == '*'))
                     {
                         inComment = true;
                     }
@@ -111,10 +111,6 @@ namespace Zalsalin.XMLHTMLConversion.CSS
                     else
                     {
                         builder.Append(input[i]);
-                    }
-                    if (i == input.Length - 2)
-                    {
-                        builder.Append(input[i + 1]);
                     }
                 }
             }

@@ -15,17 +15,9 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
 
         public override bool IsElementSelected(XmlElement baseElement, XmlElement passedElement)
         {
-            //if there are refiners, process those first, if any fail, then no match
-            foreach (BaseRefiningSelector bsr in refiningSelectors)
-            {
-                if (!bsr.IsElementSelected(baseElement))
-                {
-                    return false;
-                }
-            }
-
+            // The refiners are tested on the sibling, the element at this point in the chain.
             XmlNode previousSibling = passedElement.PreviousSibling;
-            if (previousSibling != null && previousSibling.NodeType == XmlNodeType.Element)
+            if (previousSibling != null && previousSibling.NodeType == XmlNodeType.Element && RefinersSelect((XmlElement)previousSibling))
             {
                 if (adjacentName == "*" || adjacentName.Length == 0)
                 {

@@ -34,6 +34,22 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
 		}
 
 		abstract public bool IsElementSelected(XmlElement baseElement, XmlElement passedElement);
+
+		/// <summary>
+		/// True when every refiner of this selector accepts the element at this selector's place in
+		/// the chain.
+		/// </summary>
+		protected bool RefinersSelect(XmlElement element)
+		{
+			foreach (BaseRefiningSelector refiner in refiningSelectors)
+			{
+				if (!refiner.IsElementSelected(element))
+				{
+					return false;
+				}
+			}
+			return true;
+		}
 	}
 
 	public class ChildSelector : BaseSelector
@@ -48,23 +64,13 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
 		}
 
 		/// <summary>
-		/// Refiners are tested against baseElement, the element being matched, not against the
-		/// element at this point in the chain.
+		/// Refiners are tested against the parent, the element at this point in the chain.
 		/// </summary>
 		public override bool IsElementSelected(XmlElement baseElement, XmlElement passedElement)
 		{
-			// check for refining selectors first
-			foreach (BaseRefiningSelector refiner in refiningSelectors)
-			{
-				if (!refiner.IsElementSelected(baseElement))
-				{
-					return false;
-				}
-			}
-
 			// see if this has a parent that matches
 			XmlNode anElementNode = passedElement.ParentNode;
-			if (anElementNode != null && anElementNode.NodeType == XmlNodeType.Element)
+			if (anElementNode != null && anElementNode.NodeType == XmlNodeType.Element && RefinersSelect((XmlElement)anElementNode))
 			{
 				// An empty or "*" parent name accepts any element parent.
 				if (parentName == "*" || parentName.Length == 0)

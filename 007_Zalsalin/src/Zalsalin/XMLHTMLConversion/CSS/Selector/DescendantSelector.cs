@@ -39,25 +39,18 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
 		/// <returns>True if the passedElement is selected by this selector. False otherwise</returns>
 		public override bool IsElementSelected(XmlElement baseElement, XmlElement passedElement)
 		{
-			foreach(BaseRefiningSelector i in this.refiningSelectors)
-			{
-				if(!i.IsElementSelected(baseElement))
-				{
-					return false;
-				}
-			}
-
+			// Each ancestor with the right name is tried, nearest first, with the refiners and the
+			// rest of the chain; a failure there goes on to farther ancestors.
 			for(XmlNode currentAncestorNode=passedElement.ParentNode; currentAncestorNode != null && currentAncestorNode.NodeType == XmlNodeType.Element; currentAncestorNode = currentAncestorNode.ParentNode)
 			{
-				if(this.ancestor.Equals("*") || this.ancestor.Length == 0)
+				if(this.ancestor.Equals("*") || this.ancestor.Length == 0 || currentAncestorNode.Name.Equals(this.ancestor))
 				{
 					XmlElement currentAncestorElement = (XmlElement)currentAncestorNode;
-					return chainedSelector == null || chainedSelector.IsElementSelected(baseElement, currentAncestorElement);
-				}
-				else if(currentAncestorNode.Name.Equals(this.ancestor))
-				{									
-					XmlElement currentAncestorElement = (XmlElement)currentAncestorNode;
-					return chainedSelector == null || chainedSelector.IsElementSelected(baseElement, currentAncestorElement);
+					if (RefinersSelect(currentAncestorElement) &&
+						(chainedSelector == null || chainedSelector.IsElementSelected(baseElement, currentAncestorElement)))
+					{
+						return true;
+					}
 				}
 			}
 

@@ -146,7 +146,7 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
 
         private void ParsePseudoClassRefiningSelectors(string _selector, ref Collection<BaseRefiningSelector> _selectorlist)
         {
-            if (_selector.EndsWith(":first-child"))
+            if (_selector.TrimEnd(' ', '+', '>').EndsWith(":first-child"))
             {
                 _selectorlist.Add(new Zalsalin.XMLHTMLConversion.CSS.Selector.FirstChildRefiningSelector());
             }

@@ -13,7 +13,8 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
 		/// </summary>
 		public static BaseSelector CreateSelector(string _selector)
 		{
-			string selector = _selector.Trim();
+			// Runs of white space (line breaks become spaces) count as one descendant combinator.
+			string selector = System.Text.RegularExpressions.Regex.Replace(_selector.Trim(), @"\s+", " ");
 
 			// Removes spaces around '>' and '+' so that "a > b" does not also split on the spaces
 			// as descendant combinators.

@@ -1,0 +1,170 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+using BralaRen.Compare;
+using MellaTor;
+using Xunit;
+using Zalsalin.XMLHTMLConversion;
+
+namespace Parts.Tests
+{
+    public class ZalsalinSlipTests
+    {
+        private static string Generate(TempFolder dir, string xml, string css, string conversion = TempFolder.Conversion)
+        {
+            dir.Write("slip.css", css);
+            dir.Write("slipconv.xml", conversion);
+            IViewBuilder builder = new MellaTor.MellaTor();
+            Assert.Equal("", builder.GenerateHTMLFile(dir.Write("slip.xml", xml), dir["slip.css"], dir["slipconv.xml"]));
+            return File.ReadAllText(builder.GetHtmlFileName());
+        }
+
+        /// <summary>The class the stylesheet gave the declarations, e.g. "A6" for "color: green;".</summary>
+        private static string ClassOf(string html, string declarations)
+        {
+            Match m = Regex.Match(html, @"\.(A\d+)\{" + Regex.Escape(declarations) + @"\}");
+            Assert.True(m.Success, "no class for " + declarations);
+            return m.Groups[1].Value;
+        }
+
+        private static string CompareRevisions(TempFolder dir, string ancestor, string descendant)
+        {
+            string anc = dir.Write("anc.xml", "<topic><?Zalsalin.Entity.ID e1?>" + ancestor + "</topic>");
+            string desc = dir.Write("desc.xml", "<topic><?Zalsalin.Entity.ID e2?>" + descendant + "</topic>");
+            string map = dir.Write("map.xml", "<map><EntityPair ancestor=\"e1\" descendant=\"e2\"/></map>");
+            string result = new MellaTor.MellaTor().CompareRevisions(anc, desc, map, dir["style.css"], dir["conv.xml"]);
+            Assert.EndsWith("Compared_desc.html", result);
+            return File.ReadAllText(dir["Compared_desc.xml"]);
+        }
+
+        [Fact]
+        public void WordComparisonKeepsTrailingWordsAndSpacesBetweenGroups()
+        {
+            string html = new MellaTor.MellaTor().CompareStrings("Pump runs then stops", "First check the Pump");
+            Assert.Contains(">runs then stops</span>", html);
+
+            using (var dir = new TempFolder())
+            {
+                string xml = CompareRevisions(dir, "<p>Close the main valve slowly.</p>", "<p>Close the main valve quickly.</p>");
+                Assert.Contains(">Close the main valve <Zalsalin.Compare.Removed Zalsalin.Compare.Matched=\"yes\">slowly.</Zalsalin.Compare.Removed> " +
+                                "<Zalsalin.Compare.Added Zalsalin.Compare.Matched=\"yes\">quickly.</Zalsalin.Compare.Added></p>", xml);
+            }
+        }
+
+        [Fact]
+        public void RevisionComparisonMarksNewTextNewParagraphsAndRemovedOnesInPlace()
+        {
+            using (var dir = new TempFolder())
+            {
+                string xml = CompareRevisions(dir, "<p>Close the valve.</p>", "<p>Close the valve. <b>Then</b> wait ten minutes.</p>");
+                Assert.Contains("<Zalsalin.Compare.Added> wait ten minutes.</Zalsalin.Compare.Added>", xml);
+
+                xml = CompareRevisions(dir, "<p>One</p><p>Two</p>", "<p>One</p><p>Two</p><p>Three</p>");
+                Assert.Matches("<Zalsalin.Compare.Added>\\s*<p[^>]*>Three</p>", xml);
+
+                xml = CompareRevisions(dir, "<p>A</p><p>B</p><p>C</p>", "<p>A</p>");
+                Assert.True(xml.IndexOf(">A<") < xml.IndexOf(">B<"), xml);
+                Assert.True(xml.IndexOf(">B<") < xml.IndexOf(">C<"), xml);
+            }
+        }
+
+        [Fact]
+        public void UpdateFromHtmlJoinsSplitParagraphsAndReportsConverterErrors()
+        {
+            using (var dir = new TempFolder())
+            {
+                string xml = dir.Write("src.xml", "<topic><?Zalsalin.Review.ID t1?><p><?Zalsalin.Review.ID p1?>Close the valve.</p></topic>");
+                string html = dir["edit.html"];
+                File.WriteAllText(html, "<html><body><div Zalsalin.Review.ID=\"t1\"><p Zalsalin.Review.ID=\"p1\">Shut the valve.</p>" +
+                                        "<p Zalsalin.Review.ID=\"p1\">Wait.</p></div></body></html>", Encoding.Unicode);
+                IViewBuilder builder = new MellaTor.MellaTor();
+                Assert.Equal("", builder.UpdateXMLFromHTML(xml, html, dir["out.xml"], dir["conv.xml"]));
+                Assert.Contains("<p>Shut the valve.", File.ReadAllText(dir["out.xml"]));
+
+                File.WriteAllText(html, "<p a:b:c=\"1\">a</p>", Encoding.Unicode);
+                Assert.StartsWith("Error in Zalsalin.XMLHTMLConversion.XMLHelper.UpdateXMLFromHTML: Error while calling ConvertHTMLFileToXMLFile",
+                    builder.UpdateXMLFromHTML(xml, html, dir["out.xml"], dir["conv.xml"]));
+            }
+        }
+
+        [Fact]
+        public void ConversionNamesParentsAndUnmatchedItems()
+        {
+            using (var dir = new TempFolder())
+            {
+                string conversion = "<conversion>" +
+                    "<element.conversion><xml>title<parent>topic</parent></xml><html>h1</html></element.conversion>" +
+                    "<element.conversion><xml>note<parent>section</parent></xml><html>aside</html></element.conversion>" +
+                    "<element.conversion><xml>image</xml><html>img</html><processor>Zalsalin.XMLHTMLConversion.ImageConversionProcessor</processor>" +
+                    "<attribute.conversion><xmlattribute>href</xmlattribute><htmlattribute>src</htmlattribute></attribute.conversion></element.conversion>" +
+                    "<nextchange.conversion><xmlattribute>status</xmlattribute><htmlattribute>data-status</htmlattribute></nextchange.conversion>" +
+                    "</conversion>";
+                string html = Generate(dir, "<topic><title>Valve</title><note>Careful</note><image href=\"v.png\" status=\"new\"/></topic>", "p { color: red; }", conversion);
+                Assert.Contains("<h1 Zalsalin.Tag=\"title\"", html);
+                Assert.Contains("<div Zalsalin.Tag=\"note\"", html);
+                Assert.Matches("<img [^>]*src=\"v.png\"[^>]* data-status=\"new\" *>", html);
+            }
+        }
+
+        [Fact]
+        public void HtmlToXmlRepairsQuotesAndKeepsLineBreaks()
+        {
+            Assert.Equal("<script src=\"//www.google-analytics.com/ga.js\" type=\"text/javascript\">",
+                HtmlToXmlConverter.RepairAttributeQuotes("<script src=//www.google-analytics.com/ga.js type=text/javascript>"));
+            Assert.Equal("<br clear=\"all\"/>", HtmlToXmlConverter.RepairAttributeQuotes("<br clear=all/>"));
+            Assert.Equal("<a href='x.html'>", HtmlToXmlConverter.RepairAttributeQuotes("<a href='x.html'>"));
+
+            using (var dir = new TempFolder())
+            {
+                string errors = "";
+                XmlDocument doc = HtmlToXmlConverter.ConvertHTMLFileToXMLFile(dir.Write("lines.xml", "<p>Open the\nmain valve</p>"), ref errors);
+                Assert.Equal("Open the\nmain valve", doc.DocumentElement.InnerText);
+            }
+        }
+
+        [Fact]
+        public void FixEntitiesEscapesEveryBareAmpersand()
+        {
+            using (var dir = new TempFolder())
+            {
+                Assert.True(ComparisonUtilities.FixEntities(dir.Write("amp.xml", "<p>R&D and Q&A</p>"), dir["fixed.xml"], new Collection<EntityItem>()));
+                var doc = new XmlDocument();
+                doc.Load(dir["fixed.xml"]);
+                Assert.Equal("R&D and Q&A", doc.DocumentElement.InnerText);
+            }
+        }
+
+        [Fact]
+        public void CssRulesSurviveLineBreaksCommentsAndSpaces()
+        {
+            using (var dir = new TempFolder())
+            {
+                string html = Generate(dir, "<topic><p>Open <b>main</b> <i>line</i></p></topic>",
+                    "topic\np { color: green; }\ntopic  i { color: blue; }\nb { font-weight: bold /* strong */}");
+                Assert.Matches("<p Zalsalin.Tag=\"p\"[^>]* class=\"" + ClassOf(html, "color: green;") + "\">", html);
+                Assert.Contains("class=\"" + ClassOf(html, "color: blue;") + "\">line", html);
+                Assert.Contains("class=\"" + ClassOf(html, "font-weight: bold;") + "\">main", html);
+            }
+        }
+
+        [Fact]
+        public void CssCombinatorsTestRefinersAndAncestorsAtTheirOwnPlace()
+        {
+            using (var dir = new TempFolder())
+            {
+                string html = Generate(dir,
+                    "<topic><section audience=\"ops\"><p>In section</p></section><p audience=\"ops\">Has attribute</p>" +
+                    "<ul><li><ul><li><p>Nested</p></li></ul></li></ul>" +
+                    "<ol><li>First</li><li>Second</li></ol></topic>",
+                    "section[audience] p { color: green; }\ntopic > ul p { color: blue; }\nli:first-child + li { color: gray; }");
+                string green = ClassOf(html, "color: green;");
+                Assert.Contains("class=\"" + green + "\">In section", html);
+                Assert.DoesNotContain("class=\"" + green + "\">Has attribute", html);
+                Assert.Contains("class=\"" + ClassOf(html, "color: blue;") + "\">Nested", html);
+                Assert.Contains("class=\"" + ClassOf(html, "color: gray;") + "\">Second", html);
+            }
+        }
+    }
+}
