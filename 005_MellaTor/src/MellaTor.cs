@@ -194,7 +194,7 @@ namespace MellaTor
         {
             try
             {
-                // The out parameters are filled by the helper. If it throws, extractedfiles keeps
+                // The ref parameters are filled by the helper. If it throws, extractedfiles keeps
                 // the caller's value and only errors is overwritten.
                 return this.impl.ExtractFromTarFile(tarFileName, ref extractedfiles, ref errors);
             }            

@@ -417,7 +417,6 @@ namespace Zalsalin.XMLHTMLConversion
         {
             ConversionItem itemFound = null;
             int numberMatchingParents = 0;
-            bool foundXml = false;
             Collection<String> parentXPath = new Collection<string>();
             XmlNode parent = ele.ParentNode;
             while (parent != null)
@@ -437,7 +436,6 @@ namespace Zalsalin.XMLHTMLConversion
                 ConversionItem item = conversions[i];
                 if (item.Xml == ele.Name)
                 {
-                    foundXml = true;
                     if (item.GetParents() != null && parentXPath.Count > 0 && item.GetParents().Count > 0)
                     {
                         // same parent structure.
