@@ -216,21 +216,25 @@ internal class Module1
 
 	/// <summary>
 	/// Writes the markup of a page that the image fills: with bUseImageDPI the page is the pixel
-	/// size / DPI * 96, else the pixel count, in 1/96-inch units.
+	/// size / DPI * 96, else the pixel count, in 1/96-inch units. The Viewbox is the image's own
+	/// extent at xDPI/yDPI, so the image fills the page box (the Viewport) in both modes.
 	/// </summary>
 	internal static void WritePageContent(global::System.Xml.XmlWriter xmlWriter, XpsImage image, int width, int height, int xDPI, int yDPI, int bUseImageDPI)
 	{
+		double imageWidth = (double)width / (double)xDPI * 96;
+		double imageHeight = (double)height / (double)yDPI * 96;
 		double pageWidth = width;
 		double pageHeight = height;
 		if (bUseImageDPI != 0)
 		{
-			pageWidth = (double)width / (double)xDPI * 96;
-			pageHeight = (double)height / (double)yDPI * 96;
+			pageWidth = imageWidth;
+			pageHeight = imageHeight;
 		}
 		global::System.Globalization.CultureInfo invariant = global::System.Globalization.CultureInfo.InvariantCulture;
 		string w = pageWidth.ToString(invariant);
 		string h = pageHeight.ToString(invariant);
 		string box = "0,0," + w + "," + h;
+		string imageBox = "0,0," + imageWidth.ToString(invariant) + "," + imageHeight.ToString(invariant);
 		xmlWriter.WriteStartElement("FixedPage", "http://schemas.microsoft.com/xps/2005/06");
 		xmlWriter.WriteAttributeString("Width", w);
 		xmlWriter.WriteAttributeString("Height", h);
@@ -240,7 +244,7 @@ internal class Module1
 		xmlWriter.WriteStartElement("Path.Fill");
 		xmlWriter.WriteStartElement("ImageBrush");
 		xmlWriter.WriteAttributeString("ImageSource", image.Uri.ToString());
-		xmlWriter.WriteAttributeString("Viewbox", box);
+		xmlWriter.WriteAttributeString("Viewbox", imageBox);
 		xmlWriter.WriteAttributeString("ViewboxUnits", "Absolute");
 		xmlWriter.WriteAttributeString("Viewport", box);
 		xmlWriter.WriteAttributeString("ViewportUnits", "Absolute");

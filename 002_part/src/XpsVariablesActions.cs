@@ -104,6 +104,7 @@ partial class XPSVariables
             case 1: format = PixelFormats.Indexed1; break;
             case 4: format = PixelFormats.Indexed4; break;
             case 8: format = PixelFormats.Indexed8; break;
+            case 16: format = PixelFormats.Bgr555; break;
             case 24: format = PixelFormats.Bgr24; break;
             default: format = PixelFormats.Bgr32; break;
         }
@@ -244,7 +245,8 @@ partial class XPSVariables
     /// <summary>
     /// Builds the arc of the ellipse in the box given by Parameters 0-3 (left, top, right, bottom)
     /// from the radial through Parameters 4-5 to the radial through Parameters 6-7, counter-clockwise
-    /// on the page as GDI draws it. A pie starts at the centre and is closed back to it.
+    /// on the page as GDI draws it. When the two radials are the same the whole ellipse is drawn, as
+    /// two half arcs. A pie starts at the centre and is closed back to it.
     /// </summary>
     private PathGeometry ArcGeometry(bool pie)
     {
@@ -267,6 +269,12 @@ partial class XPSVariables
         if (pie)
         {
             figure.Segments.Add(new LineSegment(startPoint, true));
+        }
+        if (sweep >= 2 * Math.PI)
+        {
+            // One ArcSegment that ends on its own start point draws nothing: go through the opposite point.
+            Point opposite = new Point(centre.X - rx * Math.Cos(start), centre.Y + ry * Math.Sin(start));
+            figure.Segments.Add(new ArcSegment(opposite, new Size(rx, ry), 0, false, SweepDirection.Counterclockwise, true));
         }
         figure.Segments.Add(new ArcSegment(endPoint, new Size(rx, ry), 0, sweep > Math.PI, SweepDirection.Counterclockwise, true));
         figure.IsClosed = pie;
