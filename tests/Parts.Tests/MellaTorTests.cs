@@ -47,12 +47,14 @@ namespace Parts.Tests
                 Assert.Equal("|doc.html|docWithPI.xml", builder.GetExtractedFileList());
                 Assert.Contains("Could not find file", builder.DoExtractFromTarFile(Path.Combine(edit, "none.tar")));
 
-                string html = File.ReadAllText(Path.Combine(edit, "doc.html")).Replace("Close the valve.", "Shut the valve.");
+                string html = File.ReadAllText(Path.Combine(edit, "doc.html")).Replace("Close the valve.", "Shut the valve.").Replace("line.", "pipe.");
                 File.WriteAllText(Path.Combine(edit, "edited.html"), html, Encoding.Unicode);
                 string output = Path.Combine(edit, "out.xml");
                 Assert.Equal("", builder.UpdateXMLFromHTML(Path.Combine(edit, "docWithPI.xml"), Path.Combine(edit, "edited.html"), output, dir["conv.xml"]));
                 string result = File.ReadAllText(output);
                 Assert.Contains("<p audience=\"ops\">Shut the valve.</p>", result);
+                // The preview's &nbsp; beside <b> comes back as plain spaces, edited or not.
+                Assert.Contains("<p>Open <b>main</b> pipe.</p>", result);
                 Assert.DoesNotContain("Zalsalin", result);
             }
         }

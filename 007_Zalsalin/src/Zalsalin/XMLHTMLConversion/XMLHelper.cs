@@ -1665,11 +1665,12 @@ namespace Zalsalin.XMLHTMLConversion
         }
 
         /// <summary>
-        /// Turns each U+00A0 into a plain space, so text edited in HTML can be compared with source
-        /// text.
+        /// Turns each U+00A0, and each "&amp;nbsp;" that saving the HTML as XML leaves as text, into a
+        /// plain space, so text edited in HTML can be compared with source text.
         /// </summary>
         private string ReplaceNonBreakingSpaces(string input)
         {
+            input = input.Replace("&nbsp;", " ");
             string ret = "";
             char[] nbspVal = new char[1] {'\xA0'};
             for(int n = 0; n < input.Length; n++)
