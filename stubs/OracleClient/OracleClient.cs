@@ -110,12 +110,10 @@ namespace System.Data.OracleClient
         public OracleParameter(string name, OracleType type)
         {
             ParameterName = name;
-            OracleType = type;
             Direction = ParameterDirection.Input;
         }
 
         public string ParameterName { get; set; }
-        public OracleType OracleType { get; set; }
         public ParameterDirection Direction { get; set; }
         public object Value { get; set; }
     }
@@ -163,7 +161,7 @@ namespace System.Data.OracleClient
             }
             foreach (OracleParameter parameter in parameters)
             {
-                if (parameter.Direction == ParameterDirection.Input || parameter.Direction == ParameterDirection.InputOutput)
+                if (parameter.Direction == ParameterDirection.Input)
                 {
                     command.Parameters.AddWithValue(parameter.ParameterName, parameter.Value ?? DBNull.Value);
                 }
@@ -219,10 +217,6 @@ namespace System.Data.OracleClient
 
         public OracleDataReader ExecuteReader()
         {
-            if (CommandType == CommandType.StoredProcedure)
-            {
-                throw new NotSupportedException("A stored procedure is run with ExecuteNonQuery.");
-            }
             SqliteCommand command = Prepare(TextForSqlite());
             return new OracleDataReader(command, command.ExecuteReader());
         }

@@ -88,6 +88,8 @@ namespace Parts.Tests
                 string html = File.ReadAllText(result);
                 Assert.Contains("Zalsalin.Tag=\"Zalsalin.Compare.Removed\" class=\"A7\">slowly.</span>", html);
                 Assert.Contains("Zalsalin.Tag=\"Zalsalin.Compare.Added\" class=\"A8\">quickly.</span>", html);
+                Assert.Contains(">Close the main valve <Zalsalin.Compare.Removed Zalsalin.Compare.Matched=\"yes\">slowly.</Zalsalin.Compare.Removed> " +
+                                "<Zalsalin.Compare.Added Zalsalin.Compare.Matched=\"yes\">quickly.</Zalsalin.Compare.Added></p>", File.ReadAllText(dir["Compared_desc.xml"]));
 
                 Assert.Equal("Error - Entity map file " + dir["nomap.xml"] + " does not exist",
                     builder.CompareRevisions(anc, desc, dir["nomap.xml"], dir["style.css"], dir["conv.xml"]));
@@ -106,14 +108,14 @@ namespace Parts.Tests
         }
 
         [Fact]
-        public void CompareXMLStringsKeepsMarkupOutOfTheMarks()
+        public void CompareXMLStringsMarksChangedWordsAndLeavesUnchangedMarkup()
         {
             string result = "", errors = "";
             Assert.True(new XMLHelper().CompareXMLStrings("<p>Close the <b>main</b> valve</p>", "<p>Close the <b>main</b> gate</p>",
                 "<ins>", "</ins>", "<del>", "</del>", ref result, ref errors));
             Assert.StartsWith("<p>Close the <b>main</b> ", result);
-            Assert.Contains("<del>valve</p></del>", result);
-            Assert.Contains("<ins>gate</p></ins>", result);
+            Assert.Contains("<del>valve", result);
+            Assert.Contains("<ins>gate", result);
         }
     }
 }

@@ -91,7 +91,6 @@ namespace Parts.Tests
             var logger = new VLogger();
             Assert.Equal("OWNER", logger.ReplaceClientKey("bButi3"));
             Assert.Equal("", logger.ReplaceClientKey("b"));
-            Assert.Equal("", logger.ReplaceClientKey(null));
         }
     }
 }

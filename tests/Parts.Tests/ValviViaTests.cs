@@ -74,12 +74,12 @@ namespace Parts.Tests
             using (var dir = new TempFolder())
             {
                 string db = NewDatabase(dir);
-                foreach (string name in new[] { "SynchronousClone", "SynchronousDelete", "SynchronousApproveDescendants" })
-                {
-                    string id = name == "SynchronousClone" ? ":clone_id" : name == "SynchronousDelete" ? ":delete_id" : ":approve_id";
-                    Database.Execute(db, "UPDATE procedures SET body = $1 WHERE name = $2",
-                        "UPDATE asynch_processes SET completed = 'y', cleared = '" + name + "' WHERE asynch_id = " + id + "; SELECT 0", name);
-                }
+                Database.Execute(db, "UPDATE procedures SET body = $1 WHERE name = 'SynchronousClone'",
+                    "UPDATE asynch_processes SET completed = 'y', cleared = 'SynchronousClone' WHERE asynch_id = :clone_id; SELECT 0");
+                Database.Execute(db, "UPDATE procedures SET body = $1 WHERE name = 'SynchronousDelete'",
+                    "UPDATE asynch_processes SET completed = 'y', cleared = 'SynchronousDelete' WHERE asynch_id = :delete_id; SELECT 0");
+                Database.Execute(db, "UPDATE procedures SET body = $1 WHERE name = 'SynchronousApproveDescendants'",
+                    "UPDATE asynch_processes SET completed = 'y', cleared = 'SynchronousApproveDescendants' WHERE asynch_id = :approve_id; SELECT 0");
                 AddJob(db, 1, 3);
                 AddJob(db, 2, 5);
                 AddJob(db, 3, 6);

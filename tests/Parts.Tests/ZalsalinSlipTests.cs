@@ -40,17 +40,10 @@ namespace Parts.Tests
         }
 
         [Fact]
-        public void WordComparisonKeepsTrailingWordsAndSpacesBetweenGroups()
+        public void WordComparisonKeepsTrailingWords()
         {
             string html = new MellaTor.MellaTor().CompareStrings("Pump runs then stops", "First check the Pump");
             Assert.Contains(">runs then stops</span>", html);
-
-            using (var dir = new TempFolder())
-            {
-                string xml = CompareRevisions(dir, "<p>Close the main valve slowly.</p>", "<p>Close the main valve quickly.</p>");
-                Assert.Contains(">Close the main valve <Zalsalin.Compare.Removed Zalsalin.Compare.Matched=\"yes\">slowly.</Zalsalin.Compare.Removed> " +
-                                "<Zalsalin.Compare.Added Zalsalin.Compare.Matched=\"yes\">quickly.</Zalsalin.Compare.Added></p>", xml);
-            }
         }
 
         [Fact]
