@@ -76,6 +76,11 @@ namespace Parts.Tests
                 Assert.Equal("", builder.UpdateXMLFromHTML(xml, html, dir["out.xml"], dir["conv.xml"]));
                 Assert.Contains("<p>Shut the valve.", File.ReadAllText(dir["out.xml"]));
 
+                Assert.StartsWith("Error in Zalsalin.XMLHTMLConversion.XMLHelper.UpdateXMLFromHTML: ",
+                    builder.UpdateXMLFromHTML(xml, html, dir["out.xml"], dir["none.xml"]));
+                Assert.StartsWith("Error in Zalsalin.XMLHTMLConversion.XMLHelper.UpdateXMLFromHTML: Write error",
+                    builder.UpdateXMLFromHTML(xml, html, dir["none/out.xml"], dir["conv.xml"]));
+
                 File.WriteAllText(html, "<p a:b:c=\"1\">a</p>", Encoding.Unicode);
                 Assert.StartsWith("Error in Zalsalin.XMLHTMLConversion.XMLHelper.UpdateXMLFromHTML: Error while calling ConvertHTMLFileToXMLFile",
                     builder.UpdateXMLFromHTML(xml, html, dir["out.xml"], dir["conv.xml"]));
@@ -94,8 +99,9 @@ namespace Parts.Tests
                     "<attribute.conversion><xmlattribute>href</xmlattribute><htmlattribute>src</htmlattribute></attribute.conversion></element.conversion>" +
                     "<nextchange.conversion><xmlattribute>status</xmlattribute><htmlattribute>data-status</htmlattribute></nextchange.conversion>" +
                     "</conversion>";
-                string html = Generate(dir, "<topic><title>Valve</title><note>Careful</note><image href=\"v.png\" status=\"new\"/></topic>", "p { color: red; }", conversion);
+                string html = Generate(dir, "<topic><title status=\"a&quot;&lt;b\">Valve</title><note>Careful</note><image href=\"v.png\" status=\"new\"/></topic>", "p { color: red; }", conversion);
                 Assert.Contains("<h1 Zalsalin.Tag=\"title\"", html);
+                Assert.Contains(" data-status=\"a&quot;&lt;b\" ", html);
                 Assert.Contains("<div Zalsalin.Tag=\"note\"", html);
                 Assert.Matches("<img [^>]*src=\"v.png\"[^>]* data-status=\"new\" *>", html);
             }
@@ -114,6 +120,44 @@ namespace Parts.Tests
                 string errors = "";
                 XmlDocument doc = HtmlToXmlConverter.ConvertHTMLFileToXMLFile(dir.Write("lines.xml", "<p>Open the\nmain valve</p>"), ref errors);
                 Assert.Equal("Open the\nmain valve", doc.DocumentElement.InnerText);
+            }
+        }
+
+        [Fact]
+        public void EntityAndMatchLookupsReachEveryElementSibling()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<topic><?Zalsalin.Entity.ID t?><?Zalsalin.Entity.ID e1?><p>One</p><p><?Zalsalin.Entity.ID e2?>Two</p></topic>");
+            PIUtils.InsertEntityAttributesFromPIs(doc, doc.DocumentElement);
+            Assert.Equal("e2", ((XmlElement)doc.DocumentElement.LastChild).GetAttribute("Zalsalin.Entity.ID"));
+
+            doc.PreserveWhitespace = true;
+            doc.LoadXml("<r><a/>\n  <b/>\n  <c Zalsalin.Compare.Matched=\"yes\"/></r>");
+            string errors = "";
+            Assert.Equal("c", ComparisonUtilities.FindNextComparedMatchedSibling(doc.DocumentElement.FirstChild, ref errors).Name);
+        }
+
+        [Fact]
+        public void HtmlRunsTwiceWithTempFilesKeptAndArchivesExtractIntoSubfolders()
+        {
+            using (var dir = new TempFolder())
+            {
+                var helper = new XMLHelper();
+                typeof(XMLHelper).GetField("deleteTempFiles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(helper, false);
+                string xml = dir.Write("doc.xml", "<topic><p>Open</p></topic>"), html = "", tar = "", errors = "";
+                Assert.True(helper.GenerateHtmlFileComplete(xml, dir["style.css"], dir["conv.xml"], ref html, ref tar, ref errors), errors);
+                Assert.True(helper.GenerateHtmlFileComplete(xml, dir["style.css"], dir["conv.xml"], ref html, ref tar, ref errors), errors);
+                // The input is closed again once read.
+                new FileStream(xml, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+
+                using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(dir["sub.tar"])))
+                {
+                    zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("images/v.png"));
+                    zip.Write(new byte[] { 1, 2 }, 0, 2);
+                }
+                string extracted = "";
+                Assert.True(ZipUtils.ExtractFromTarFile(dir["sub.tar"], ref extracted, ref errors), errors);
+                Assert.Equal(2, File.ReadAllBytes(Path.Combine(dir.Path, "images", "v.png")).Length);
             }
         }
 
@@ -151,7 +195,7 @@ namespace Parts.Tests
                     "<topic><section audience=\"ops\"><p>In section</p></section><p audience=\"ops\">Has attribute</p>" +
                     "<ul><li><ul><li><p>Nested</p></li></ul></li></ul>" +
                     "<ol><li>First</li><li>Second</li></ol></topic>",
-                    "section[audience] p { color: green; }\ntopic > ul p { color: blue; }\nli:first-child + li { color: gray; }");
+                    "section[audience] p { color: green; }\ntopic > ul p { color: blue; }\nli:first-child + li { color: gray; }\ndl > { color: olive; }");
                 string green = ClassOf(html, "color: green;");
                 Assert.Contains("class=\"" + green + "\">In section", html);
                 Assert.DoesNotContain("class=\"" + green + "\">Has attribute", html);

@@ -135,8 +135,7 @@ namespace BralaRen.Compare
             }
             catch (Exception ex)
             {
-                // Exceptions are swallowed and errors is not set, so false is the only sign that
-                // something failed.
+                errors = "Error while calling ProcessTextForMatch: " + ex.Message;
                 return false;
             }
         }
@@ -175,8 +174,11 @@ namespace BralaRen.Compare
             try
             {
                 XmlNode aNode = siblingElement.NextSibling;
-                // Stops as soon as the next sibling is not an element, so text or whitespace
-                // between elements ends the search and null is returned.
+                // Text, white space and other nodes between elements are passed over.
+                while (aNode != null && aNode.NodeType != XmlNodeType.Element)
+                {
+                    aNode = aNode.NextSibling;
+                }
                 if (aNode != null && aNode.NodeType == XmlNodeType.Element)
                 {
                     XmlElement anElement = (XmlElement)aNode;

@@ -65,7 +65,8 @@ namespace Zalsalin.XMLHTMLConversion
 		/////////////////////////////////////////////////////////////////////////////
 		private string GenerateConvertedImage(string originalImagePathName)
 		{
-			if(originalImagePathName.Length > 0)
+			// An absolute URL such as http://host/a.png is not a file path, so it is not validated as one.
+			if(originalImagePathName.Length > 0 && originalImagePathName.IndexOf("://") < 0)
 			{
                 string path = Path.GetFullPath(originalImagePathName);
 			}

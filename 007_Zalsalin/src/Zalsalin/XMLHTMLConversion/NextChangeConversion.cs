@@ -1,3 +1,4 @@
+using System.Net;
 using System.Xml;
 
 namespace Zalsalin.XMLHTMLConversion
@@ -85,7 +86,7 @@ namespace Zalsalin.XMLHTMLConversion
 
                     if (valueOK)
                     {
-                        html = " " + htmlAttribute + "=\"" + attribute + "\" ";
+                        html = " " + htmlAttribute + "=\"" + WebUtility.HtmlEncode(attribute) + "\" ";
                     }
                 }
             }

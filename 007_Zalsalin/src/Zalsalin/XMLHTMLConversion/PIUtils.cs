@@ -73,9 +73,9 @@ namespace Zalsalin.XMLHTMLConversion
                     
             if (ele.HasChildNodes)
             {
-                for (int i = 0; i < ele.ChildNodes.Count; i++)
+                // Walked by sibling, since a child removes the entity PI before or after it.
+                for (XmlNode child = ele.FirstChild; child != null; child = child.NextSibling)
                 {
-                    XmlNode child = ele.ChildNodes[i];
                     if (child.NodeType == XmlNodeType.Element)
                     {
                         XmlElement e = (XmlElement)child;

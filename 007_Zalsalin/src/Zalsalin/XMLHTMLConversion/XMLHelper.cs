@@ -485,7 +485,6 @@ namespace Zalsalin.XMLHTMLConversion
                     {
                         return "Error in Zalsalin.XMLHTMLConversion.XMLHelper.UpdateXMLFromHTML: " + errors;
                     }
-                    changedXmlDoc.Load(htmlFullPathFileName + ".XML");
                     HtmlToXmlConverter.ConvertHTMLEntitiesToText(ref changedXmlDoc);
                     Hashtable sourceIDs = new Hashtable();
                     // Source elements are found through the review-ID processing instructions
@@ -642,7 +641,10 @@ namespace Zalsalin.XMLHTMLConversion
                         }
                     }
                     PIUtils.RemoveZalsalinPIs(sourceXmlDoc.DocumentElement);
-                    WriteDocToFile(outputFullPathFileName, sourceXmlDoc, ref errors);
+                    if (!WriteDocToFile(outputFullPathFileName, sourceXmlDoc, ref errors))
+                    {
+                        return "Error in Zalsalin.XMLHTMLConversion.XMLHelper.UpdateXMLFromHTML: " + errors;
+                    }
                     // UnFixEntities writes to a fixed temp name in the HTML folder, and that file
                     // then replaces the output. The same name is used by AddZalsalinElementPIs, so
                     // two runs in one folder would collide.
@@ -652,6 +654,10 @@ namespace Zalsalin.XMLHTMLConversion
                         File.Delete(outputFullPathFileName);
                         File.Move(tempFullPathFileName, outputFullPathFileName);
                     }
+                }
+                else
+                {
+                    return "Error in Zalsalin.XMLHTMLConversion.XMLHelper.UpdateXMLFromHTML: " + errors;
                 }
                 return "";
             }
@@ -1138,10 +1144,9 @@ namespace Zalsalin.XMLHTMLConversion
                                         return false;
                                     }
                                 }
-                                catch(Exception)
+                                catch(Exception ex)
                                 {
-                                    // An exception from the child comparison is reported only as a
-                                    // false return; errors is left unchanged.
+                                    errors = "Error while comparing child nodes in ProcessComparisonElement: " + ex.Message;
                                     return false;
                                 }
 
@@ -1480,6 +1485,11 @@ namespace Zalsalin.XMLHTMLConversion
             outputFileName = Path.GetDirectoryName(xmlFileName) + "\\" + Path.GetFileNameWithoutExtension(xmlFileName) + ".html";
             try
             {
+                // A PI copy kept by an earlier run, when DeleteTempFiles is not YES, is replaced.
+                if (File.Exists(xmlFileNameWithZalsalinPIs))
+                {
+                    File.Delete(xmlFileNameWithZalsalinPIs);
+                }
                 if (SetConversionFile(conversionFileName, ref errors))
                 {
                     if (SetCSSFile(cssFileName, ref errors))
@@ -1530,9 +1540,8 @@ namespace Zalsalin.XMLHTMLConversion
             }
             finally
             {
-                // The PI copy is deleted only when DeleteTempFiles is YES, whatever the outcome.
-                // This is why AddZalsalinElementPIs refuses to run while an earlier copy still
-                // exists.
+                // The PI copy is deleted only when DeleteTempFiles is YES, whatever the outcome; a
+                // copy kept otherwise is replaced by the next run.
                 if (!string.IsNullOrEmpty(xmlFileNameWithZalsalinPIs) && deleteTempFiles)
                 {
                     File.Delete(xmlFileNameWithZalsalinPIs);
@@ -1737,10 +1746,12 @@ namespace Zalsalin.XMLHTMLConversion
                 // fetched. DTDs are still allowed to be parsed.
                 xmlSettings.XmlResolver = null;
                 xmlSettings.ProhibitDtd = false;                    
-                FileStream fs = new FileStream(inputFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                XmlReader xmlReader = XmlReader.Create(fs, xmlSettings);  
-                doc.XmlResolver = null;
-                doc.Load(xmlReader);
+                using (FileStream fs = new FileStream(inputFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (XmlReader xmlReader = XmlReader.Create(fs, xmlSettings))
+                {
+                    doc.XmlResolver = null;
+                    doc.Load(xmlReader);
+                }
 
                 if (doc.DocumentElement == null)
                 {

@@ -71,7 +71,8 @@ namespace Zalsalin.XMLHTMLConversion
 
                     while ((entry = sourceStream.GetNextEntry()) != null)
                     {
-                        string directorypath = Path.GetDirectoryName(tarFileName);
+                        // A bare file name is taken from the current folder, like the archive itself.
+                        string directorypath = Path.GetDirectoryName(Path.GetFullPath(tarFileName));
                         string name = Path.GetFileName(entry.Name);
 
                         if (directorypath.Length > 0)
@@ -88,26 +89,29 @@ namespace Zalsalin.XMLHTMLConversion
                                 throw new InvalidDataException("Archive entry " + entry.Name + " lies outside the target folder.");
                             }
 
-                            FileStream streamWriter = File.Create(targetPath);
-
-                            int size = 2048;
-                            byte[] data = new byte[2048];
-
-                            while (true)
+                            // An entry in a subfolder gets that folder made first.
+                            Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+                            using (FileStream streamWriter = File.Create(targetPath))
                             {
-                                size = sourceStream.Read(data, 0, data.Length);
-                                if (size > 0)
-                                {
-                                    streamWriter.Write(data, 0, size);
-                                }
-                                else
-                                {
-                                    break;
-                                }
-                            }
-                            extractedfiles = extractedfiles + "|" + entry.Name;
+                                int size = 2048;
+                                byte[] data = new byte[2048];
 
-                            streamWriter.Close();
+                                while (true)
+                                {
+                                    size = sourceStream.Read(data, 0, data.Length);
+                                    if (size > 0)
+                                    {
+                                        streamWriter.Write(data, 0, size);
+                                    }
+                                    else
+                                    {
+                                        break;
+                                    }
+                                }
+                                extractedfiles = extractedfiles + "|" + entry.Name;
+
+                                streamWriter.Close();
+                            }
                         }
                     }
                 }

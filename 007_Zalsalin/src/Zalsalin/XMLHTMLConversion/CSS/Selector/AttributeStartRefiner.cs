@@ -22,7 +22,9 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
                 string[] list = attr.Value.Split("-".ToCharArray());
                 if (list.Length > 0)
                 {
-                    if (list[0].Trim() == this.attributeValue)
+                    // A value that itself holds a hyphen is matched whole or as the start of a longer value.
+                    if (list[0].Trim() == this.attributeValue || attr.Value.Trim() == this.attributeValue ||
+                        attr.Value.StartsWith(this.attributeValue + "-"))
                     {
                         return true;
                     }

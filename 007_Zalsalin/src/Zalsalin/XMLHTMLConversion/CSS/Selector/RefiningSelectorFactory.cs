@@ -17,7 +17,7 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
             Collection<BaseRefiningSelector> output = new Collection<BaseRefiningSelector>();
 
             //we can assume this is now no ws
-            _selector.Trim();
+            _selector = _selector.Trim();
 
 
             //parse all attributes

@@ -51,7 +51,11 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
 				}
 			}
 			string lastSelector = selector.Substring(startPos);
-			individualSelectors.Add(lastSelector);
+			// A selector that ends with a combinator leaves no last piece.
+			if (lastSelector.Length > 0)
+			{
+				individualSelectors.Add(lastSelector);
+			}
 
 			BaseSelector retSelector = null;
             char[] IdentifyToken = new char[] { ' ', '+', '>', ':', '[' };
@@ -74,8 +78,6 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
                     // If the selector starts with an attribute or pseudo-class refinement,
                     // we don't want to set the element name.
                     elementName = theSelector.Trim();
-                    // An empty piece here would make Substring throw. That can happen when the
-                    // selector ends with a combinator, leaving an empty last piece.
                     if (elementName.Substring(0, 1) == "[" || elementName.Substring(0, 1) == ":")
                         elementName = "";
                 }
