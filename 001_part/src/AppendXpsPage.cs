@@ -34,22 +34,33 @@ class AppendXpsPage : XpsUtility
 
         FixedDocumentSequence xps;
         XpsDocument destination;
+        List<XpsDocument> sources = new List<XpsDocument>();
         Package p = System.IO.Packaging.Package.Open(new String(m_targetDocument), FileMode.Create);
         destination = new XpsDocument(p);
-        xps = new FixedDocumentSequence();
-        foreach (var file in filesToAppend)
+        try
         {
-            // Each file's documents are added to one sequence, so a single Write produces the
-            // combined package.
-            Module1.AddXPSDocuments(file, xps);
-        }
+            xps = new FixedDocumentSequence();
+            foreach (var file in filesToAppend)
+            {
+                // Each file's documents are added to one sequence, so a single Write produces the
+                // combined package.
+                XpsDocument source = Module1.AddXPSDocuments(file, xps);
+                if (source != null)
+                    sources.Add(source);
+            }
 
-        XpsDocumentWriter dp = XpsDocument.CreateXpsDocumentWriter(destination);
-        dp.Write(xps);
-        // The destination is closed before the package it wraps, so its parts are flushed before
-        // the file closes.
-        destination.Close();
-        p.Close();
+            XpsDocumentWriter dp = XpsDocument.CreateXpsDocumentWriter(destination);
+            dp.Write(xps);
+        }
+        finally
+        {
+            // The destination is closed before the package it wraps, so its parts are flushed before
+            // the file closes; the sources stay open until the sequence is written.
+            destination.Close();
+            p.Close();
+            foreach (XpsDocument source in sources)
+                source.Close();
+        }
 		return 1;
     }
 }

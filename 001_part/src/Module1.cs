@@ -265,33 +265,44 @@ internal class Module1
 
 	/// <summary>
 	/// Copies references to the existing documents into seqNew, keeping each BaseUri so relative
-	/// Sources still resolve; a missing file adds nothing.
+	/// Sources still resolve; a missing file adds nothing and returns null. The returned document
+	/// stays open, since the references resolve through its package, and the caller closes it
+	/// once the sequence is written.
 	/// </summary>
-	internal static void AddXPSDocuments(string mergedDocument, FixedDocumentSequence seqNew)
+	internal static XpsDocument AddXPSDocuments(string mergedDocument, FixedDocumentSequence seqNew)
 	{
 		if (System.IO.File.Exists(mergedDocument))
 		{
 			XpsDocument xpsDocument = new XpsDocument(mergedDocument, FileAccess.Read);
-			IEnumerator<DocumentReference> enumerator = xpsDocument.GetFixedDocumentSequence().References.GetEnumerator();
 			try
 			{
-				while (enumerator.MoveNext())
+				IEnumerator<DocumentReference> enumerator = xpsDocument.GetFixedDocumentSequence().References.GetEnumerator();
+				try
 				{
-					DocumentReference current = enumerator.Current;
-					DocumentReference documentReference = new DocumentReference();
-					((IUriContext)documentReference).BaseUri = ((IUriContext)current).BaseUri;
-					documentReference.Source = current.Source;
-					seqNew.References.Add(documentReference);
+					while (enumerator.MoveNext())
+					{
+						DocumentReference current = enumerator.Current;
+						DocumentReference documentReference = new DocumentReference();
+						((IUriContext)documentReference).BaseUri = ((IUriContext)current).BaseUri;
+						documentReference.Source = current.Source;
+						seqNew.References.Add(documentReference);
+					}
+				}
+				finally
+				{
+					if (enumerator != null)
+					{
+						enumerator.Dispose();
+					}
 				}
 			}
-			finally
+			catch
 			{
-				if (enumerator != null)
-				{
-					enumerator.Dispose();
-				}
+				xpsDocument.Close();
+				throw;
 			}
-			xpsDocument.Close();
+			return xpsDocument;
 		}
+		return null;
 	}
 }

@@ -21,58 +21,64 @@ class RemoveXpsPage : XpsUtility
     protected override int DoWork()
     {
         Package package = Package.Open(m_FileName, FileMode.Open, FileAccess.ReadWrite);
-        XpsDocument fd = new XpsDocument(package);
-        IXpsFixedDocumentSequenceReader fds = fd.FixedDocumentSequenceReader;
-        int docCnt = fds.FixedDocuments.Count;
-        // Only the first fixed document is edited; pages in any later documents are kept
-        // unchanged.
-        IXpsFixedDocumentReader reader = fds.FixedDocuments[0];
-        //
-        // generate an XML document with the deleted part removed
-        //
-        MemoryStream ms = new MemoryStream();
+        try
+        {
+            XpsDocument fd = new XpsDocument(package);
+            IXpsFixedDocumentSequenceReader fds = fd.FixedDocumentSequenceReader;
+            int docCnt = fds.FixedDocuments.Count;
+            // Only the first fixed document is edited; pages in any later documents are kept
+            // unchanged.
+            IXpsFixedDocumentReader reader = fds.FixedDocuments[0];
+            //
+            // generate an XML document with the deleted part removed
+            //
+            MemoryStream ms = new MemoryStream();
 
-        // The argument is the stream to which data is to be written
-        XmlTextWriter writer = new XmlTextWriter(ms, System.Text.Encoding.UTF8);
+            // The argument is the stream to which data is to be written
+            XmlTextWriter writer = new XmlTextWriter(ms, System.Text.Encoding.UTF8);
 
-        writer.WriteStartDocument();
-        writer.WriteStartElement("FixedDocument",
-                                 "http://schemas.microsoft.com/xps/2005/06");
+            writer.WriteStartDocument();
+            writer.WriteStartElement("FixedDocument",
+                                     "http://schemas.microsoft.com/xps/2005/06");
 
-        int i = 0;
-        if (0 < reader.FixedPages.Count)
-            for (; i < reader.FixedPages.Count; ++i)
-            {
-                IXpsFixedPageReader page = reader.FixedPages[i];
-                // Matching is by PageNumber, not list position; if no page matches, the list is
-                // rewritten with every page kept.
-                if (m_pageToRemove == page.PageNumber)
+            int i = 0;
+            if (0 < reader.FixedPages.Count)
+                for (; i < reader.FixedPages.Count; ++i)
                 {
-                    package.DeletePart(page.Uri);
+                    IXpsFixedPageReader page = reader.FixedPages[i];
+                    // Matching is by PageNumber, not list position; if no page matches, the list is
+                    // rewritten with every page kept.
+                    if (m_pageToRemove == page.PageNumber)
+                    {
+                        package.DeletePart(page.Uri);
+                    }
+                    else
+                    {
+                        // Surviving pages keep their original order and part URIs, so no page part
+                        // needs renaming.
+                        writer.WriteStartElement("PageContent");
+                        writer.WriteAttributeString("Source",
+                                                    page.Uri.ToString());
+                        writer.WriteEndElement();
+                    }
                 }
-                else
-                {
-                    // Surviving pages keep their original order and part URIs, so no page part
-                    // needs renaming.
-                    writer.WriteStartElement("PageContent");
-                    writer.WriteAttributeString("Source",
-                                                page.Uri.ToString());
-                    writer.WriteEndElement();
-                }
-            }
         
-        writer.WriteEndElement();
-        writer.WriteEndDocument();
-        writer.Flush();
-        writer.Close();
-        byte[] content = ms.ToArray();
-        ms.Close();
-        // FileMode.Create truncates the old part content, so the new list fully replaces the
-        // previous one.
-        Stream part = package.GetPart(reader.Uri).GetStream(FileMode.Create);
-        part.Write(content, 0, content.Length);
-        part.Close();
-        package.Close();
+            writer.WriteEndElement();
+            writer.WriteEndDocument();
+            writer.Flush();
+            writer.Close();
+            byte[] content = ms.ToArray();
+            ms.Close();
+            // FileMode.Create truncates the old part content, so the new list fully replaces the
+            // previous one.
+            Stream part = package.GetPart(reader.Uri).GetStream(FileMode.Create);
+            part.Write(content, 0, content.Length);
+            part.Close();
+        }
+        finally
+        {
+            package.Close();
+        }
         return 1;
     }
 }

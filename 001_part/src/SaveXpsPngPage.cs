@@ -37,46 +37,52 @@ class SaveXpsPngPage : XpsUtility
         if (File.Exists(m_fileName))
         File.Delete(m_fileName);
         XpsDocument xpsDoc = new XpsDocument(m_fileName, FileAccess.ReadWrite);
-        XpsDocumentWriter xpsDw = XpsDocument.CreateXpsDocumentWriter(xpsDoc); 
-
-        FixedPage fixedPage = new FixedPage();
-        // With image DPI, pixels become 1/96-inch units: 1500 pixels at 150 DPI give 1500 / 150 *
-        // 96 = 960 wide.
-        if (m_bUseImageDPI != 0)
+        try
         {
-            // A zero DPI counts as 150, as in XpsSaveJpgPage.
-            if (m_xDPI == 0)
-                m_xDPI = 150;
-            if (m_yDPI == 0)
-                m_yDPI = 150;
-            // convert in PIXELS and use image DPI
-            fixedPage.Width = (double)m_imageWidth / (double)m_xDPI * 96;
-            fixedPage.Height = (double)m_imageHeight / (double)m_yDPI * 96;            
-            xpsImage.Width = fixedPage.Width;
-            xpsImage.Height = fixedPage.Height;
-        }
-        else // convert pixel to PIXELS-1/96
-        {
-            // Without image DPI, each pixel counts as one 1/96-inch unit, so the page matches the
-            // pixel count.
-            fixedPage.Width = (double)m_imageWidth;
-            fixedPage.Height = (double)m_imageHeight;
+            XpsDocumentWriter xpsDw = XpsDocument.CreateXpsDocumentWriter(xpsDoc); 
 
-            xpsImage.Width = (double)m_imageWidth;
-            xpsImage.Height = (double)m_imageHeight;
+            FixedPage fixedPage = new FixedPage();
+            // With image DPI, pixels become 1/96-inch units: 1500 pixels at 150 DPI give 1500 / 150 *
+            // 96 = 960 wide.
+            if (m_bUseImageDPI != 0)
+            {
+                // A zero DPI counts as 150, as in XpsSaveJpgPage.
+                if (m_xDPI == 0)
+                    m_xDPI = 150;
+                if (m_yDPI == 0)
+                    m_yDPI = 150;
+                // convert in PIXELS and use image DPI
+                fixedPage.Width = (double)m_imageWidth / (double)m_xDPI * 96;
+                fixedPage.Height = (double)m_imageHeight / (double)m_yDPI * 96;            
+                xpsImage.Width = fixedPage.Width;
+                xpsImage.Height = fixedPage.Height;
             }
+            else // convert pixel to PIXELS-1/96
+            {
+                // Without image DPI, each pixel counts as one 1/96-inch unit, so the page matches the
+                // pixel count.
+                fixedPage.Width = (double)m_imageWidth;
+                fixedPage.Height = (double)m_imageHeight;
+
+                xpsImage.Width = (double)m_imageWidth;
+                xpsImage.Height = (double)m_imageHeight;
+                }
         
-        // scale the image to full page
-        xpsImage.Stretch = Stretch.Fill;
+            // scale the image to full page
+            xpsImage.Stretch = Stretch.Fill;
 
-        // The image fills the whole page, so the page size alone decides the printed size.
-        fixedPage.Children.Add(xpsImage);
-        xpsImage.Stretch = Stretch.Fill;
+            // The image fills the whole page, so the page size alone decides the printed size.
+            fixedPage.Children.Add(xpsImage);
+            xpsImage.Stretch = Stretch.Fill;
 
-        // The writer serializes the page into the package; closing the document afterwards
-        // completes the file.
-        xpsDw.Write(fixedPage);
-        xpsDoc.Close();
+            // The writer serializes the page into the package; closing the document afterwards
+            // completes the file.
+            xpsDw.Write(fixedPage);
+        }
+        finally
+        {
+            xpsDoc.Close();
+        }
 
 		return 1;
     }

@@ -27,30 +27,37 @@ class XpsSaveJpgPage : XpsUtility
         File.Delete(m_fileName);
 
         XpsDocument document = new XpsDocument(m_fileName, FileAccess.ReadWrite);
-        IXpsFixedDocumentSequenceWriter fixedDocumentWriter = document.AddFixedDocumentSequence();
-        IXpsFixedDocumentWriter m = fixedDocumentWriter.AddFixedDocument();
-        IXpsFixedPageWriter fixedPageWriter = m.AddFixedPage();
-        XpsImage image = fixedPageWriter.AddImage(XpsImageType.JpegImageType);
-        // write the image contents to the fixed page writer's stream
+        XpsImage image = null;
+        try
+        {
+            IXpsFixedDocumentSequenceWriter fixedDocumentWriter = document.AddFixedDocumentSequence();
+            IXpsFixedDocumentWriter m = fixedDocumentWriter.AddFixedDocument();
+            IXpsFixedPageWriter fixedPageWriter = m.AddFixedPage();
+            image = fixedPageWriter.AddImage(XpsImageType.JpegImageType);
+            // write the image contents to the fixed page writer's stream
             
-        if (m_xDPI == 0)
-            m_xDPI = 150;
+            if (m_xDPI == 0)
+                m_xDPI = 150;
 
-        if (m_yDPI == 0)
-            m_yDPI = 150;
+            if (m_yDPI == 0)
+                m_yDPI = 150;
 
-        // Image bytes go into the image part before the page markup that references it is written.
-        Module1.WriteStream(image.GetStream(), m_imageFile);
-        Module1.WritePageContent(fixedPageWriter.XmlWriter, image, m_imageWidth, m_imageHeight, m_xDPI, m_yDPI, m_bUseImageDPI);
+            // Image bytes go into the image part before the page markup that references it is written.
+            Module1.WriteStream(image.GetStream(), m_imageFile);
+            Module1.WritePageContent(fixedPageWriter.XmlWriter, image, m_imageWidth, m_imageHeight, m_xDPI, m_yDPI, m_bUseImageDPI);
 
-        // Commit runs innermost first: image, page, document, then sequence, before the package
-        // closes.
-        image.Commit();
-        fixedPageWriter.Commit();
-        m.Commit();
-        fixedDocumentWriter.Commit();
-        document.Close();
-        if (null != image)  ((System.IDisposable)image).Dispose();
+            // Commit runs innermost first: image, page, document, then sequence, before the package
+            // closes.
+            image.Commit();
+            fixedPageWriter.Commit();
+            m.Commit();
+            fixedDocumentWriter.Commit();
+        }
+        finally
+        {
+            document.Close();
+            if (null != image)  ((System.IDisposable)image).Dispose();
+        }
         return 1;
     }
 }
