@@ -163,6 +163,7 @@ namespace ValviVia
                     logger.WriteToLogFile("Unable to start ValviVia. Username, password or data source missing from command line", Logging.LogLevel.error);
                     MessageBox.Show("Unable to start ValviVia. Username, password or data source missing from command line", "SylaTor error");
                     Application.Exit();
+                    return;
                 }
 
                 // Every connection in this program is made with the schema owner's credentials.

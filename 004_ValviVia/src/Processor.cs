@@ -91,9 +91,10 @@ namespace ValviVia
 
                         command.ExecuteNonQuery();
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-                        // ignore...
+                        // The procedures still run, but without the session username set.
+                        logger.WriteToLogFile("Error in Processor.RunThread setting the username: " + e.Message, Logging.LogLevel.error);
                     }
 
                     // Items are only peeked at here; Process removes them, so an item whose call
@@ -157,7 +158,7 @@ namespace ValviVia
 
         /// <summary>
         /// The type number picks the procedure: 1 load, 2 to 4 clone, 5 delete, 6 approve
-        /// descendants; other numbers do nothing and leave the item in the queue.
+        /// descendants; other numbers are logged and removed from the queue unprocessed.
         /// </summary>
         private void Process(ProcessQueueItem item)
         {
@@ -176,9 +177,10 @@ namespace ValviVia
 
                     // call the procedure
                     OracleParameter retValLoad = null;
+                    OracleCommand command = null;
                     try
                     {
-                        OracleCommand command = new OracleCommand();
+                        command = new OracleCommand();
                         command.Connection = connection;
                         command.CommandText = "SynchronousLoad";
                         command.CommandType = CommandType.StoredProcedure;
@@ -213,6 +215,10 @@ namespace ValviVia
                     if (retValLoad != null)
                     {
                         System.Console.WriteLine("Retval was : " + retValLoad.Value);
+                    }
+                    if (command != null)
+                    {
+                        command.Dispose();
                     }
                     break;
 
@@ -258,6 +264,7 @@ namespace ValviVia
                     // This runs after the catch as well, so it reports whatever the return
                     // parameter holds even when the call failed.
                     System.Console.WriteLine("Retval was : " + retValClone.Value);
+                    certainCommand.Dispose();
                     break;
 
                 case 5:
@@ -291,6 +298,7 @@ namespace ValviVia
                         System.Console.WriteLine("Exception: {0}", e.ToString());
                     }
                     System.Console.WriteLine("Retval was : " + retValDelete.Value);
+                    certainDeleteCommand.Dispose();
                     break;
 
                 case 6:
@@ -324,9 +332,14 @@ namespace ValviVia
                         System.Console.WriteLine("Exception: {0}", e.ToString());
                     }
                     System.Console.WriteLine("Retval was : " + retVal_Approve.Value);
+                    certainApproveCommand.Dispose();
                     break;
 
                 default:
+                    // No procedure serves this type; it is dropped so later items are still processed.
+                    logger.WriteToLogFile("In Processor.Process. Unknown asynch type " + asynchType + " of " + item.AsynchID + " removed from the queue", Logging.LogLevel.error);
+                    RemoveFromQueueFile(item.AsynchID);
+                    RemoveQueueItem(item);
                     break;
             }
         }

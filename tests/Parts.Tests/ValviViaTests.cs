@@ -2,9 +2,11 @@ using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using ValviVia;
 using Xunit;
 
@@ -83,6 +85,8 @@ namespace Parts.Tests
                 AddJob(db, 1, 3);
                 AddJob(db, 2, 5);
                 AddJob(db, 3, 6);
+                // A type no procedure serves is dropped, so the queue still empties.
+                AddJob(db, 5, 9);
                 Database.Execute(db, "INSERT INTO asynch_processes (asynch_id, asynch_type, username, initiated) VALUES (4, 5, 'OTHER', 'y')");
                 string queueFile = Path.Combine(dir["queue"], "ANNAAsynchQueue.txt");
 
@@ -91,7 +95,7 @@ namespace Parts.Tests
                 Assert.Equal("SynchronousClone", Database.Scalar(db, "SELECT cleared FROM asynch_processes WHERE asynch_id = 1"));
                 Assert.Equal("SynchronousDelete", Database.Scalar(db, "SELECT cleared FROM asynch_processes WHERE asynch_id = 2"));
                 Assert.Equal("SynchronousApproveDescendants", Database.Scalar(db, "SELECT cleared FROM asynch_processes WHERE asynch_id = 3"));
-                Assert.Equal(3L, Database.Scalar(db, "SELECT count(*) FROM asynch_messages WHERE message = 'Server Acknowledged - Waiting to process'"));
+                Assert.Equal(4L, Database.Scalar(db, "SELECT count(*) FROM asynch_messages WHERE message = 'Server Acknowledged - Waiting to process'"));
                 Assert.Equal(DBNull.Value, Database.Scalar(db, "SELECT acknowledged FROM asynch_processes WHERE asynch_id = 4"));
                 Assert.Equal("", File.ReadAllText(queueFile));
             }
@@ -119,6 +123,28 @@ namespace Parts.Tests
                     .SetValue(controller, new Logging(dir["log.txt"], Logging.LogLevel.error));
                 MethodInfo okToShutdown = typeof(Controller).GetMethod("OKToShutdown", BindingFlags.NonPublic | BindingFlags.Instance);
                 Assert.False((bool)okToShutdown.Invoke(controller, null));
+            }
+        }
+
+        [Fact]
+        public void StartupWithoutAUserNameStartsNothing()
+        {
+            using (var dir = new TempFolder())
+            {
+                string db = NewDatabase(dir);
+                var controller = new Controller();
+                Task startup = Task.Run(() => controller.Startup("", "OWNER", "secret", db, Path.Combine(dir["queue"], "q.txt")));
+                // The message box that reports the missing name is closed as a user would.
+                for (int i = 0; i < 100 && !startup.IsCompleted; i++)
+                {
+                    Thread.Sleep(200);
+                    foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        box.BeginInvoke(new Action(box.Close));
+                    }
+                }
+                Assert.True(startup.Wait(TimeSpan.FromSeconds(5)), "Startup did not finish");
+                Assert.Null(Field(controller, "thread"));
             }
         }
 
