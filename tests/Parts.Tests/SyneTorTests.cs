@@ -18,6 +18,7 @@ namespace Parts.Tests
             "<node id='done' text='Publish' userData='103'/><node id='doneUsers' text=''/>" +
             "<node id='planned' text='Archive' userData='104'/>" +
             "<node id='open' text='Sign' userData='105'/><node id='openUsers' text=''/>" +
+            "<node id='twice' text='Check' userData='106'/>" +
             "<link src='active' dst='activeUsers' tag='users'/><link src='done' dst='doneUsers' tag='users'/>" +
             "<link src='open' dst='openUsers' tag='users'/>" +
             "</diagram>";
@@ -31,10 +32,12 @@ namespace Parts.Tests
                 // ORACLE_SCHEMA and ORACLE_PASSWORD coded as the host stores them.
                 Database.Execute(db, "INSERT INTO global VALUES ('ORACLE_SCHEMA', 'bButi3'), ('ORACLE_PASSWORD', 'b0FE*F&');" +
                     "INSERT INTO project VALUES (1, $1);" +
-                    "INSERT INTO task VALUES (101, 'Review'), (102, 'Approve'), (103, 'Publish'), (104, 'Archive'), (105, 'Sign');" +
+                    "INSERT INTO task VALUES (101, 'Review'), (102, 'Approve'), (103, 'Publish'), (104, 'Archive'), (105, 'Sign'), (106, 'Check');" +
                     "INSERT INTO task_instance VALUES (101, 50, 'a', 'ANNA', 'BERT', '2026-12-01 08:00:00', '2099-01-31 00:00:00', NULL);" +
                     "INSERT INTO task_instance VALUES (102, 50, 'a', 'ANNA', 'BERT', '2020-01-01 08:00:00', '2020-02-01 00:00:00', NULL);" +
                     "INSERT INTO task_instance VALUES (103, 50, 'c', 'CARL', 'BERT', '2026-11-01 08:00:00', NULL, '2026-11-03 16:30:00');" +
+                    "INSERT INTO task_instance VALUES (106, 50, 'a', 'ANNA', 'BERT', '2026-12-02 08:00:00', NULL, NULL);" +
+                    "INSERT INTO task_instance VALUES (106, 50, 'a', 'ANNA', 'BERT', '2026-12-01 08:00:00', NULL, NULL);" +
                     "INSERT INTO workflow_task VALUES (50, 104, 2, 'bday');" +
                     "INSERT INTO work_group VALUES (1, 'Editors'), (2, 'Legal');" +
                     "INSERT INTO task_work_group VALUES (105, 1), (105, 2);",
@@ -65,6 +68,8 @@ namespace Parts.Tests
                     Assert.Equal("Sign", open.Text);
                     Assert.Equal("(Pick Users)", open.OutLinks.Item(1).Text);
                     Assert.Equal("Editors\nLegal\n", nodes.Item(8).Text);
+                    // Of several instances the last row read sets the text, without the others'.
+                    Assert.Equal("ACTIVE TASK\nCheck\nStarted:" + Short(new DateTime(2026, 12, 1, 8, 0, 0)), nodes.Item(9).Text);
                 }
                 finally
                 {

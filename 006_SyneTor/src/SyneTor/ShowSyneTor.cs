@@ -139,6 +139,13 @@ namespace SyneTor
 				{
 					newHost.LoadFile(tempGraphicFilePath, instanceId, connection);
 				}
+				// The diagram is read by LoadFile, so its .gif copy and the empty temp file named
+				// before it are removed.
+				if (tempGraphicFilePath.Length > 0)
+				{
+					File.Delete(tempGraphicFilePath);
+					File.Delete(Path.ChangeExtension(tempGraphicFilePath, null));
+				}
 			}
 			catch(System.Exception ex)
 			{

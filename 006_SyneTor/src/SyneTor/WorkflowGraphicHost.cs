@@ -63,13 +63,15 @@ namespace SyneTor
 						this.SetTaskDetails(node, connection);
 					}
 				}
-
-				//Set repaint to true
-				this.axAddFlow1.Repaint = true;
 			}
 			catch(System.Exception ex)
 			{
 				MessageBox.Show("Error while calling LoadFile: " + ex.Message);
+			}
+			finally
+			{
+				//Set repaint to true
+				this.axAddFlow1.Repaint = true;
 			}
 		}
 
@@ -296,13 +298,15 @@ namespace SyneTor
 
 				if (rdr.HasRows)
 				{
+					// Each row's text is built from the diagram's own text, not from the last row's.
+					string originalText = node.Text;
 					while(rdr.Read())
 					{
 						bool isOverdue = false;
-						string nodeText = BuildNodeText(node.Text, rdr, connection, out isOverdue);
+						string nodeText = BuildNodeText(originalText, rdr, connection, out isOverdue);
 						node.Text = nodeText;
 						
-						string nodeStatus = rdr.GetString(0);
+						string nodeStatus = rdr.IsDBNull(0) ? "" : rdr.GetString(0);
 						
 						if (nodeStatus.CompareTo("a") == 0)
 						{
