@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Core;
@@ -35,14 +36,28 @@ namespace SytaRia
             //Open input file check existence
             if (File.Exists(inputFileAndPath))
             {
-                using (Stream inStream = new GZipInputStream(File.OpenRead(inputFileAndPath)))
+                bool outputCreated = false;
+                try
                 {
-                    // Opening output File
-                    using (FileStream outStream = File.Create(outputFileAndPath))
+                    using (Stream inStream = new GZipInputStream(File.OpenRead(inputFileAndPath)))
                     {
-                        byte[] cloutBuffer = new byte[4096];
-                        StreamUtils.Copy(inStream, outStream, cloutBuffer);
+                        // Opening output File
+                        using (FileStream outStream = File.Create(outputFileAndPath))
+                        {
+                            outputCreated = true;
+                            byte[] cloutBuffer = new byte[4096];
+                            StreamUtils.Copy(inStream, outStream, cloutBuffer);
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    // A corrupt input or an unwritable output is reported, and no partial output is left.
+                    if (outputCreated)
+                    {
+                        File.Delete(outputFileAndPath);
+                    }
+                    return "Could not unzip " + inputFileAndPath + ": " + ex.Message;
                 }
                 //Test output file exists
                 if (!File.Exists(outputFileAndPath))

@@ -21,6 +21,9 @@ namespace Parts.Tests
                 Assert.Equal("", unzip.Unzip(dir["in.gz"], dir["out.txt"]));
                 Assert.Equal("pump log", File.ReadAllText(dir["out.txt"]));
                 Assert.Equal("Could not find input file: " + dir["none.gz"], unzip.Unzip(dir["none.gz"], dir["x.txt"]));
+                File.WriteAllText(dir["bad.gz"], "not a gzip file");
+                Assert.StartsWith("Could not unzip " + dir["bad.gz"] + ": ", unzip.Unzip(dir["bad.gz"], dir["bad.txt"]));
+                Assert.False(File.Exists(dir["bad.txt"]));
                 Assert.Equal("Hello from SytaRia", unzip.Test());
                 Assert.Equal("hello from decompress", unzip.Why());
             }
