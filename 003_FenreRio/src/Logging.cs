@@ -175,13 +175,15 @@ namespace FenreRio
             // read it between messages but not during a write.
             try
             {
-                System.IO.FileStream outputStream = new System.IO.FileStream(this.LoggingPath + fileName, System.IO.FileMode.Append,
-                    System.IO.FileAccess.Write, System.IO.FileShare.None);
-                System.IO.StreamWriter writer = new System.IO.StreamWriter(outputStream);
-                writer.WriteLine(output);
-                writer.Flush();
-                writer.Close();
-                outputStream.Close();
+                using (System.IO.FileStream outputStream = new System.IO.FileStream(this.LoggingPath + fileName, System.IO.FileMode.Append,
+                    System.IO.FileAccess.Write, System.IO.FileShare.None))
+                using (System.IO.StreamWriter writer = new System.IO.StreamWriter(outputStream))
+                {
+                    writer.WriteLine(output);
+                    writer.Flush();
+                    writer.Close();
+                    outputStream.Close();
+                }
             }
             catch (Exception exc)
             {

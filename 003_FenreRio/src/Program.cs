@@ -66,27 +66,36 @@ namespace FenreRio
                 // C:\data\list.xls becomes C:\data\list.xml. A path without a dot makes
                 // LastIndexOf return -1 and Substring throw, which the catch below logs.
                 string xmlFileName = args[0].Substring(0, args[0].LastIndexOf('.')) + ".xml";
-                System.IO.FileStream sw = new System.IO.FileStream(xmlFileName, System.IO.FileMode.Create,
-                    System.IO.FileAccess.Write, System.IO.FileShare.None);
-                System.IO.StreamWriter writer = new System.IO.StreamWriter(sw);
-                // The declaration and root opening tag share the first line; the closing tag is
-                // written only if no exception occurs first.
-                writer.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<PDF_Group>");
-                for (int i = 0; i < mData.Count; i++)
+                using (System.IO.FileStream sw = new System.IO.FileStream(xmlFileName, System.IO.FileMode.Create,
+                    System.IO.FileAccess.Write, System.IO.FileShare.None))
+                using (System.IO.StreamWriter writer = new System.IO.StreamWriter(sw))
                 {
-                    DocumentAndRevision dar = (DocumentAndRevision)mData[i];
-                    log.Log(LoggingType.LogInfo, "Writing document and revision [" + dar.DocNumber + ":" + dar.RevisionNumber + "] to XML file " + xmlFileName );
-                    writer.WriteLine(dar.getAsXML());
-                }
+                    // The declaration and root opening tag share the first line; the closing tag is
+                    // written only if no exception occurs first.
+                    writer.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<PDF_Group>");
+                    for (int i = 0; i < mData.Count; i++)
+                    {
+                        DocumentAndRevision dar = (DocumentAndRevision)mData[i];
+                        log.Log(LoggingType.LogInfo, "Writing document and revision [" + dar.DocNumber + ":" + dar.RevisionNumber + "] to XML file " + xmlFileName );
+                        writer.WriteLine(dar.getAsXML());
+                    }
 
-                writer.WriteLine("</PDF_Group>");
-                writer.Flush();
-                writer.Close();
-                sw.Close();
+                    writer.WriteLine("</PDF_Group>");
+                    writer.Flush();
+                    writer.Close();
+                    sw.Close();
+                }
             }
             catch (Exception exc)
             {
                 log.Log(LoggingType.LogError, "Error while executing program: " + exc.Message);
+            }
+            finally
+            {
+                if (workbook != null)
+                {
+                    workbook.close();
+                }
             }
             log.Log(LoggingType.LogInfo, "FenreRio (part of the Bulk PDF Extract Process) ends");
         }

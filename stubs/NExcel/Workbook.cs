@@ -45,6 +45,11 @@ namespace NExcel
             }
             return new Workbook(sheets.ToArray());
         }
+
+        /// <summary>The file is read whole and closed by getWorkbook, so nothing is left open here.</summary>
+        public void close()
+        {
+        }
     }
 
     public class Sheet
