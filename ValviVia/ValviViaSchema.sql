@@ -1,6 +1,6 @@
 -- ValviVia's tables and stored procedures for the Oracle stand-in (stubs/OracleClient), which
 -- keeps procedures in the table procedures(name, body).
--- Make a database:  sqlite3 valvivia.db < 004_ValviVia/ValviViaSchema.sql
+-- Make a database:  sqlite3 valvivia.db < ValviVia/ValviViaSchema.sql
 CREATE TABLE asynch_processes (
     asynch_id          INTEGER PRIMARY KEY,
     asynch_type        INTEGER NOT NULL,

@@ -1,5 +1,5 @@
 -- The tables SyneTor's SQL reads, for the Oracle stand-in (stubs/OracleClient).
--- Make a database:  sqlite3 synetor.db < 006_SyneTor/SyneTorSchema.sql
+-- Make a database:  sqlite3 synetor.db < SyneTor/SyneTorSchema.sql
 CREATE TABLE global (
     param_id    TEXT PRIMARY KEY,
     param_value TEXT
