@@ -1,22 +1,3 @@
-using System;
-using ICSharpCode.SharpZipLib.Zip;
-
-
-
-
-
-namespace Zalsalin.XMLHTMLConversion
-{
-    public enum ProtectionMethod
-    {
-        /// <summary>
-        /// This is the only method, so every protection rule is matched by attribute.
-        /// </summary>
-        Attribute,
-    };
-
-}
-
 namespace BralaRen.Compare
 {
     /// <summary>
