@@ -214,7 +214,7 @@ namespace BralaRen.Compare
         {
             try
             {
-                int num = 0;
+                int untrackedCount = 0;
                 // only mark elements that do not have entity ids
                 for (int i = 0; i < baseElement.ChildNodes.Count; ++i)
                 {
@@ -224,9 +224,9 @@ namespace BralaRen.Compare
                         string val = anElement.GetAttribute(ComparisonUtilities.zalsalinEntityIDType);
                         if (string.IsNullOrEmpty(val))
                         {
-                            ++num;
+                            ++untrackedCount;
                             XmlAttribute anAttribute = anElement.OwnerDocument.CreateAttribute(ComparisonUtilities.zalsalinUntrackedType);
-                            anAttribute.Value = num.ToString() + "." + i.ToString();
+                            anAttribute.Value = untrackedCount.ToString() + "." + i.ToString();
                             anElement.Attributes.Append(anAttribute);
                         }
 
@@ -412,7 +412,7 @@ namespace BralaRen.Compare
                 }
 
                 // Add entity attributes from the processing instructions.
-                PIUtils.InsertEntityAttributesFromPIs(incomingDoc, (XmlElement)incomingDoc.DocumentElement);
+                PIUtils.InsertEntityAttributesFromPIs(incomingDoc, incomingDoc.DocumentElement);
 
                 return incomingDoc;
             }

@@ -31,9 +31,7 @@ namespace BralaRen.Compare
                         switch (comparedWord.Origin)
                         {
                             case WordOrigin.Old:
-                                string compareString = comparedWord.Word;
-
-                                XmlText compareText = oldTextNode.OwnerDocument.CreateTextNode(compareString);
+                                XmlText compareText = oldTextNode.OwnerDocument.CreateTextNode(comparedWord.Word);
                                 oldTextNode.ParentNode.InsertBefore(compareText, oldTextNode);
                                 break;
 
@@ -310,11 +308,9 @@ namespace BralaRen.Compare
         {
             List<ComparedWord> comparedWords = new List<ComparedWord>();
 
-            string value1String = value1;
-            List<string> list1Words = new List<string>(value1String.Split(' '));
+            List<string> list1Words = new List<string>(value1.Split(' '));
 
-            string value2String = value2;
-            List<string> list2Words = new List<string>(value2String.Split(' '));
+            List<string> list2Words = new List<string>(value2.Split(' '));
 
             list1Words = RemoveEmptyStrings(list1Words);
             list2Words = RemoveEmptyStrings(list2Words);

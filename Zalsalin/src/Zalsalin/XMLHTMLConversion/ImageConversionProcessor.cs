@@ -68,7 +68,7 @@ namespace Zalsalin.XMLHTMLConversion
 			// An absolute URL such as http://host/a.png is not a file path, so it is not validated as one.
 			if(originalImagePathName.Length > 0 && originalImagePathName.IndexOf("://") < 0)
 			{
-                string path = Path.GetFullPath(originalImagePathName);
+                Path.GetFullPath(originalImagePathName);
 			}
 			return originalImagePathName;
 		}

@@ -361,9 +361,9 @@ namespace Zalsalin.XMLHTMLConversion
                             XmlText textNode = (XmlText)nextSibling;
                             if (textNode.Value.Equals(carriageReturn))
                             {
-                                XmlNode ns2 = nextSibling.NextSibling;
+                                XmlNode followingNode = nextSibling.NextSibling;
                                 nextSibling.ParentNode.RemoveChild(nextSibling);
-                                nextSibling = ns2;
+                                nextSibling = followingNode;
                             }
                         }
                         if (nextSibling != null && nextSibling.NodeType == XmlNodeType.Element)
@@ -1900,18 +1900,18 @@ namespace Zalsalin.XMLHTMLConversion
                     // "color:red" and "font-weight:bold".
                     valueInAlRules = valueInAlRules.Substring(1);
                     valueInAlRules = valueInAlRules.Substring(0, valueInAlRules.Length - 1);
-                    string[] aryColors = valueInAlRules.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (string color in aryColors)
+                    string[] declarations = valueInAlRules.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (string declaration in declarations)
                     {
-                        string trimmedColor = color.Trim();
-                        if (!string.IsNullOrEmpty(trimmedColor))
+                        string trimmedDeclaration = declaration.Trim();
+                        if (!string.IsNullOrEmpty(trimmedDeclaration))
                         {
                             if (parent != null)
                             {
-                                string testColor = trimmedColor;
-                                if (testColor.IndexOf(":") > -1)
+                                string property = trimmedDeclaration;
+                                if (property.IndexOf(":") > -1)
                                 {
-                                    testColor = testColor.Substring(0, testColor.IndexOf(":"));
+                                    property = property.Substring(0, property.IndexOf(":"));
                                 }
                                 // Inside a compare tag, any declaration whose property name also
                                 // appears in the compare styles is dropped, so the add or remove
@@ -1928,7 +1928,7 @@ namespace Zalsalin.XMLHTMLConversion
                                         {
                                             testStyle = testStyle.Substring(0, testStyle.IndexOf(":"));
                                         }
-                                        if (testStyle.Equals(testColor, StringComparison.OrdinalIgnoreCase))
+                                        if (testStyle.Equals(property, StringComparison.OrdinalIgnoreCase))
                                         {
                                             bAlreadyAdded = true;
                                         }
@@ -1939,7 +1939,7 @@ namespace Zalsalin.XMLHTMLConversion
                                     }
                                     if (!bAlreadyAdded)
                                     {
-                                        strStyle = strStyle + trimmedColor + ";";
+                                        strStyle = strStyle + trimmedDeclaration + ";";
                                     }
 
                                 }
@@ -1954,7 +1954,7 @@ namespace Zalsalin.XMLHTMLConversion
                                         {
                                             testStyle = testStyle.Substring(0, testStyle.IndexOf(":"));
                                         }
-                                        if (testStyle.Equals(testColor, StringComparison.OrdinalIgnoreCase))
+                                        if (testStyle.Equals(property, StringComparison.OrdinalIgnoreCase))
                                         {
                                             bAlreadyRemoved = true;
                                         }
@@ -1965,13 +1965,13 @@ namespace Zalsalin.XMLHTMLConversion
                                     }
                                     if (!bAlreadyRemoved)
                                     {
-                                        strStyle = strStyle + trimmedColor + ";";
+                                        strStyle = strStyle + trimmedDeclaration + ";";
                                     }
                                 }
                             }
                             else
                             {
-                                strStyle = strStyle + trimmedColor + ";";
+                                strStyle = strStyle + trimmedDeclaration + ";";
                             }
                         }
                     }

@@ -15,22 +15,22 @@ namespace Zalsalin.XMLHTMLConversion.CSS.Selector
 		/// </summary>
 		public int GetSpecificity()
 		{
-			int specns = 1;
+			int specificity = 1;
 
 			if (refiningSelectors != null)
 			{
 				foreach (BaseRefiningSelector refinerSelector in refiningSelectors)
 				{
-					specns = specns + refinerSelector.GetSpecificity();
+					specificity = specificity + refinerSelector.GetSpecificity();
 				}
 			}
 
 			if (chainedSelector != null)
 			{
-				specns = specns + chainedSelector.GetSpecificity();
+				specificity = specificity + chainedSelector.GetSpecificity();
 			}
 
-			return specns;
+			return specificity;
 		}
 
 		abstract public bool IsElementSelected(XmlElement baseElement, XmlElement passedElement);
