@@ -10,14 +10,14 @@ using Zalsalin.XMLHTMLConversion;
 
 namespace Parts.Tests
 {
-    public class ZalsalinSlipTests
+    public class ZalsalinTests
     {
         private static string Generate(TempFolder dir, string xml, string css, string conversion = TempFolder.Conversion)
         {
-            dir.Write("slip.css", css);
-            dir.Write("slipconv.xml", conversion);
+            dir.Write("page.css", css);
+            dir.Write("pageconv.xml", conversion);
             IViewBuilder builder = new MellaTor.MellaTor();
-            Assert.Equal("", builder.GenerateHTMLFile(dir.Write("slip.xml", xml), dir["slip.css"], dir["slipconv.xml"]));
+            Assert.Equal("", builder.GenerateHTMLFile(dir.Write("page.xml", xml), dir["page.css"], dir["pageconv.xml"]));
             return File.ReadAllText(builder.GetHtmlFileName());
         }
 
