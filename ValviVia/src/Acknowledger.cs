@@ -144,8 +144,8 @@ namespace ValviVia
                 throw new Exception("connection was not open in AcknowledgeThread.Acknowledge");
             }
 
-            double asynchID = 0f;
-            double asynchType = 0f;
+            double asynchID = 0;
+            double asynchType = 0;
 
             // 14.4.1 
             // Determine the window in this desktop_process.  We will then send the desktop_process that we are only

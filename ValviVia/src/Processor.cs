@@ -165,9 +165,7 @@ namespace ValviVia
             // AsynchType is a double; the cast drops any fraction, so 2.7 is treated as a clone of
             // type 2.
             int asynchType = (int)item.AsynchType;
-            Logging localLogger = logger;
-
-            localLogger.WriteToLogFile("In Processor.Process. for " + item.AsynchID + " Asynch type is " + asynchType, Logging.LogLevel.debug);
+            logger.WriteToLogFile("In Processor.Process. for " + item.AsynchID + " Asynch type is " + asynchType, Logging.LogLevel.debug);
 
             switch (asynchType)
             {
@@ -229,30 +227,30 @@ namespace ValviVia
                     logger.WriteToLogFile("In Processor.Process. SynchronousClone of" + item.AsynchID, Logging.LogLevel.debug);
 
                     // call the procedure
-                    OracleCommand certainCommand = new OracleCommand();
-                    certainCommand.Connection = connection;
-                    certainCommand.CommandText = "SynchronousClone";
-                    certainCommand.CommandType = CommandType.StoredProcedure;
+                    OracleCommand cloneCommand = new OracleCommand();
+                    cloneCommand.Connection = connection;
+                    cloneCommand.CommandText = "SynchronousClone";
+                    cloneCommand.CommandType = CommandType.StoredProcedure;
 
                     OracleParameter cloneNumberParam = new OracleParameter("clone_id", OracleType.Number);
                     cloneNumberParam.Direction = ParameterDirection.Input;
                     cloneNumberParam.Value = item.AsynchID;
-                    certainCommand.Parameters.Add(cloneNumberParam);
+                    cloneCommand.Parameters.Add(cloneNumberParam);
 
                     // The clone type goes to the procedure unchanged, so one procedure handles
                     // types 2, 3 and 4.
                     OracleParameter cloneTypeParam = new OracleParameter("clone_type", OracleType.Number);
                     cloneTypeParam.Direction = ParameterDirection.Input;
                     cloneTypeParam.Value = item.AsynchType;
-                    certainCommand.Parameters.Add(cloneTypeParam);
+                    cloneCommand.Parameters.Add(cloneTypeParam);
 
                     OracleParameter retValClone = new OracleParameter("errors", OracleType.Number);
                     retValClone.Direction = ParameterDirection.ReturnValue;
-                    certainCommand.Parameters.Add(retValClone);
+                    cloneCommand.Parameters.Add(retValClone);
 
                     try
                     {
-                        certainCommand.ExecuteNonQuery();
+                        cloneCommand.ExecuteNonQuery();
                         RemoveFromQueueFile(item.AsynchID);
                         RemoveQueueItem(item);
                     }
@@ -264,7 +262,7 @@ namespace ValviVia
                     // This runs after the catch as well, so it reports whatever the return
                     // parameter holds even when the call failed.
                     System.Console.WriteLine("Retval was : " + retValClone.Value);
-                    certainCommand.Dispose();
+                    cloneCommand.Dispose();
                     break;
 
                 case 5:
@@ -272,23 +270,23 @@ namespace ValviVia
                     logger.WriteToLogFile("In Processor.Process. SynchronousDelete of" + item.AsynchID, Logging.LogLevel.debug);
 
                     // call the procedure
-                    OracleCommand certainDeleteCommand = new OracleCommand();
-                    certainDeleteCommand.Connection = connection;
-                    certainDeleteCommand.CommandText = "SynchronousDelete";
-                    certainDeleteCommand.CommandType = CommandType.StoredProcedure;
+                    OracleCommand deleteCommand = new OracleCommand();
+                    deleteCommand.Connection = connection;
+                    deleteCommand.CommandText = "SynchronousDelete";
+                    deleteCommand.CommandType = CommandType.StoredProcedure;
 
                     OracleParameter deleteNumberParam = new OracleParameter("delete_id", OracleType.Number);
                     deleteNumberParam.Direction = ParameterDirection.Input;
                     deleteNumberParam.Value = item.AsynchID;
-                    certainDeleteCommand.Parameters.Add(deleteNumberParam);
+                    deleteCommand.Parameters.Add(deleteNumberParam);
 
                     OracleParameter retValDelete = new OracleParameter("errors", OracleType.Number);
                     retValDelete.Direction = ParameterDirection.ReturnValue;
-                    certainDeleteCommand.Parameters.Add(retValDelete);
+                    deleteCommand.Parameters.Add(retValDelete);
 
                     try
                     {
-                        certainDeleteCommand.ExecuteNonQuery();
+                        deleteCommand.ExecuteNonQuery();
                         RemoveFromQueueFile(item.AsynchID);
                         RemoveQueueItem(item);
                     }
@@ -298,7 +296,7 @@ namespace ValviVia
                         System.Console.WriteLine("Exception: {0}", e.ToString());
                     }
                     System.Console.WriteLine("Retval was : " + retValDelete.Value);
-                    certainDeleteCommand.Dispose();
+                    deleteCommand.Dispose();
                     break;
 
                 case 6:
@@ -306,23 +304,23 @@ namespace ValviVia
                     logger.WriteToLogFile("In Processor.Process. SynchronousApproveDescendants of" + item.AsynchID, Logging.LogLevel.debug);
 
                     // call the procedure
-                    OracleCommand certainApproveCommand = new OracleCommand();
-                    certainApproveCommand.Connection = connection;
-                    certainApproveCommand.CommandText = "SynchronousApproveDescendants";
-                    certainApproveCommand.CommandType = CommandType.StoredProcedure;
+                    OracleCommand approveCommand = new OracleCommand();
+                    approveCommand.Connection = connection;
+                    approveCommand.CommandText = "SynchronousApproveDescendants";
+                    approveCommand.CommandType = CommandType.StoredProcedure;
 
                     OracleParameter approveNumberParam = new OracleParameter("approve_id", OracleType.Number);
                     approveNumberParam.Direction = ParameterDirection.Input;
                     approveNumberParam.Value = item.AsynchID;
-                    certainApproveCommand.Parameters.Add(approveNumberParam);
+                    approveCommand.Parameters.Add(approveNumberParam);
 
-                    OracleParameter retVal_Approve = new OracleParameter("errors", OracleType.Number);
-                    retVal_Approve.Direction = ParameterDirection.ReturnValue;
-                    certainApproveCommand.Parameters.Add(retVal_Approve);
+                    OracleParameter retValApprove = new OracleParameter("errors", OracleType.Number);
+                    retValApprove.Direction = ParameterDirection.ReturnValue;
+                    approveCommand.Parameters.Add(retValApprove);
 
                     try
                     {
-                        certainApproveCommand.ExecuteNonQuery();
+                        approveCommand.ExecuteNonQuery();
                         RemoveFromQueueFile(item.AsynchID);
                         RemoveQueueItem(item);
                     }
@@ -331,8 +329,8 @@ namespace ValviVia
                         logger.WriteToLogFile("Exception in Processor.Process during SynchronousApproveDescendants call: " + e.Message, Logging.LogLevel.error);
                         System.Console.WriteLine("Exception: {0}", e.ToString());
                     }
-                    System.Console.WriteLine("Retval was : " + retVal_Approve.Value);
-                    certainApproveCommand.Dispose();
+                    System.Console.WriteLine("Retval was : " + retValApprove.Value);
+                    approveCommand.Dispose();
                     break;
 
                 default:

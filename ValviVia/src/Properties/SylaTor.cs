@@ -55,7 +55,7 @@ namespace ValviVia
         /// </summary>
         /// <param name="_args"></param>
         /// <returns></returns>
-        private Collection<string> CleanUpCommnadLineArgs(string[] _args)
+        private Collection<string> CleanUpCommandLineArgs(string[] _args)
         {
             Collection<string> cleanedArgs = new Collection<string>();
             for (int i = 0; i < _args.Length; i++)
@@ -70,7 +70,7 @@ namespace ValviVia
                         {
                             string remainingArgs = _args[i].Substring(pos);
                             string[] moreArgs = remainingArgs.Split((char[])null);
-                            Collection<string> recursedArgs = CleanUpCommnadLineArgs(moreArgs);
+                            Collection<string> recursedArgs = CleanUpCommandLineArgs(moreArgs);
                             foreach (string s in recursedArgs)
                             {
                                 cleanedArgs.Add(s);
@@ -91,7 +91,7 @@ namespace ValviVia
             string cmdLinePassedQueueFilePath = "";
 
             string[] arguments = System.Environment.GetCommandLineArgs();
-            Collection<string> args = CleanUpCommnadLineArgs(arguments);
+            Collection<string> args = CleanUpCommandLineArgs(arguments);
             if (args.Count > 1)
             {
                 this.userName = args[1];
