@@ -37,7 +37,7 @@ namespace FenreRio
                 revColumn = 1;
             }
             Workbook workbook = null;
-            List<DocumentAndRevision> mData = new List<DocumentAndRevision>();
+            List<DocumentAndRevision> entries = new List<DocumentAndRevision>();
             try
             {
                 workbook = Workbook.getWorkbook(args[0]);
@@ -48,18 +48,18 @@ namespace FenreRio
                 // after a gap are never read.
                 for (int n = 1; n < numrows; n++)
                 { // row 0 is header, so start at 1
-                    Cell a1 = firstSheet.getCell(docColumn, n);
-                    if (a1.Contents == null || a1.Contents.Length < 1)
+                    Cell documentCell = firstSheet.getCell(docColumn, n);
+                    if (documentCell.Contents == null || documentCell.Contents.Length < 1)
                     {// we've processed all excel rows, stop
                         break;
                     }
-                    Cell b1 = firstSheet.getCell(revColumn, n);
-                    if (b1.Contents == null || b1.Contents.Length < 1)
+                    Cell revisionCell = firstSheet.getCell(revColumn, n);
+                    if (revisionCell.Contents == null || revisionCell.Contents.Length < 1)
                     {
                         break;
                     }
-                    DocumentAndRevision dar = new DocumentAndRevision(a1.Contents, b1.Contents);
-                    mData.Add(dar);
+                    DocumentAndRevision dar = new DocumentAndRevision(documentCell.Contents, revisionCell.Contents);
+                    entries.Add(dar);
                 }
 
                 // The output sits beside the input with the extension swapped, e.g.
@@ -73,9 +73,9 @@ namespace FenreRio
                     // The declaration and root opening tag share the first line; the closing tag is
                     // written only if no exception occurs first.
                     writer.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + "<PDF_Group>");
-                    for (int i = 0; i < mData.Count; i++)
+                    for (int i = 0; i < entries.Count; i++)
                     {
-                        DocumentAndRevision dar = (DocumentAndRevision)mData[i];
+                        DocumentAndRevision dar = entries[i];
                         log.Log(LoggingType.LogInfo, "Writing document and revision [" + dar.DocNumber + ":" + dar.RevisionNumber + "] to XML file " + xmlFileName );
                         writer.WriteLine(dar.getAsXML());
                     }
