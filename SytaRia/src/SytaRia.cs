@@ -45,8 +45,8 @@ namespace SytaRia
                         using (FileStream outStream = File.Create(outputFileAndPath))
                         {
                             outputCreated = true;
-                            byte[] cloutBuffer = new byte[4096];
-                            StreamUtils.Copy(inStream, outStream, cloutBuffer);
+                            byte[] buffer = new byte[4096];
+                            StreamUtils.Copy(inStream, outStream, buffer);
                         }
                     }
                 }

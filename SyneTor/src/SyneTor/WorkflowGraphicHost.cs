@@ -276,7 +276,7 @@ namespace SyneTor
 			OracleDataReader rdr2 = null;
 
 			string userName = "";	
-			string bonusLinkTitleText = "(Pick Users)";
+			string linkTitleText = "(Pick Users)";
 			try
 			{
 				node.Hidden = false;
@@ -312,12 +312,12 @@ namespace SyneTor
 						{
 							node.DrawColor = 0x00FF00;
 							node.DrawWidth = 4;
-							bonusLinkTitleText = "Assigned to";
+							linkTitleText = "Assigned to";
 							userName = rdr.GetString(1);
 						}
 						else if (nodeStatus.CompareTo("c") == 0)
 						{
-							bonusLinkTitleText = "Completed by";
+							linkTitleText = "Completed by";
 							userName = rdr.GetString(1);
 						}
 
@@ -371,7 +371,7 @@ namespace SyneTor
 							//Get list of users first
 							dstNode.Text = GetUserList(taskId, connection, dstNode.Text);
 						}
-						link.Text = bonusLinkTitleText;
+						link.Text = linkTitleText;
 					}
 				}
 
