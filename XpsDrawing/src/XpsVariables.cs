@@ -88,8 +88,8 @@ partial class XPSVariables
         ContainerVisual conVisual = new ContainerVisual();
 
         /// Position visual in the page
-        FixedPage.SetLeft(_visual, (double)_rcPageDimensions.X);
-        FixedPage.SetTop(_visual, (double)_rcPageDimensions.Y);
+        FixedPage.SetLeft(_visual, _rcPageDimensions.X);
+        FixedPage.SetTop(_visual, _rcPageDimensions.Y);
         fixedPage.Children.Add(_visual);
 
         Size pageSize = new Size();
@@ -165,7 +165,7 @@ partial class XPSVariables
 
         if (pPen != null)
         {
-            RGBValue = (uint)pPen->lopnColor;
+            RGBValue = pPen->lopnColor;
             // The colour is a COLORREF laid out as 0x00BBGGRR, so red is the low byte. For
             // example, 0x00FF8040 gives R=0x40, G=0x80, B=0xFF. The same unpacking is used
             // wherever a colour is read below.
@@ -175,7 +175,7 @@ partial class XPSVariables
 
         if (pBrush != null)
         {
-            RGBValue = (uint)pBrush->lbColor;
+            RGBValue = pBrush->lbColor;
             clrRGB = Color.FromRgb((byte)RGBValue, (byte)(RGBValue >> 8), (byte)(RGBValue >> 16));
             text.Background = new SolidColorBrush(clrRGB);
         }
@@ -191,14 +191,12 @@ partial class XPSVariables
             // mapped.
             if (pFont->lfWeight > 400)
             {
-                FontWeight weight = FontWeights.Bold;
-                text.FontWeight = weight;
+                text.FontWeight = FontWeights.Bold;
             }
 
             if (pFont->lfItalic != 0)
             {
-                FontStyle style = FontStyles.Italic;
-                text.FontStyle = style;
+                text.FontStyle = FontStyles.Italic;
             }
 
             if (pFont->lfUnderline != 0)
@@ -224,7 +222,7 @@ partial class XPSVariables
         DoubleCollection d;
 
         /// Set pen color
-        uint colour = (uint)pPen->lopnColor;
+        uint colour = pPen->lopnColor;
         SolidColorBrush brushColour = new SolidColorBrush(Color.FromRgb((byte)colour, (byte)(colour >> 8), (byte)(colour >> 16)));
         shape.Stroke = brushColour;
 
@@ -281,7 +279,7 @@ partial class XPSVariables
             // Every style other than 1 and 2 is filled as solid. The order of the case labels does
             // not change which case matches.
             default: /// BS_SOLID
-                 uint colour = (uint)pBrush->lbColor;
+                 uint colour = pBrush->lbColor;
                  SolidColorBrush brushColour = new SolidColorBrush(Color.FromRgb((byte)colour, (byte)(colour >> 8), (byte)(colour >> 16)));
                  shape.Fill = brushColour;
                  break;
@@ -316,7 +314,7 @@ partial class XPSVariables
         }
 
         /// Set brush color
-        uint colour = (uint)pBrush->lbColor;
+        uint colour = pBrush->lbColor;
         SolidColorBrush brushColour = new SolidColorBrush(Color.FromRgb((byte)colour, (byte)(colour >> 8), (byte)(colour >> 16)));
         VisualBrush vBrush = new VisualBrush();
 
@@ -347,7 +345,7 @@ partial class XPSVariables
                     Pt.X = 0;
                     Pt.Y = 0.5;
                     polylinePoints.Add(Pt);
-                    Pt.X = (double)1;
+                    Pt.X = 1;
                     Pt.Y = 0.5;
                     polylinePoints.Add(Pt);
                     pl.Points = polylinePoints;
@@ -374,7 +372,7 @@ partial class XPSVariables
                     Pt.Y = 0;
                     polylinePoints.Add(Pt);
                     Pt.X = 0.5;
-                    Pt.Y = (double)1;
+                    Pt.Y = 1;
                     polylinePoints.Add(Pt);
                     pl.Points = polylinePoints;
                     rectangleHolder.Children.Add(pl);
@@ -399,8 +397,8 @@ partial class XPSVariables
                     Pt.X = 0;
                     Pt.Y = 0;
                     polylinePoints.Add(Pt);
-                    Pt.X = (double)1;
-                    Pt.Y = (double)1;
+                    Pt.X = 1;
+                    Pt.Y = 1;
                     polylinePoints.Add(Pt);
                     pl.Points = polylinePoints;
                     rectangleHolder.Children.Add(pl);
@@ -423,9 +421,9 @@ partial class XPSVariables
                     Canvas.SetTop(pl, 0);
                     Canvas.SetLeft(pl, 0);
                     Pt.X = 0;
-                    Pt.Y = (double)1;
+                    Pt.Y = 1;
                     polylinePoints.Add(Pt);
-                    Pt.X = (double)1;
+                    Pt.X = 1;
                     Pt.Y = 0;
                     polylinePoints.Add(Pt);
                     pl.Points = polylinePoints;
@@ -454,7 +452,7 @@ partial class XPSVariables
                     Pt.X = 0;
                     Pt.Y = 0.5;
                     polylinePoints.Add(Pt);
-                    Pt.X = (double)1;
+                    Pt.X = 1;
                     Pt.Y = 0.5;
                     polylinePoints.Add(Pt);
                     Pt.X = 0.5;
@@ -464,7 +462,7 @@ partial class XPSVariables
                     Pt.Y = 0;
                     polylinePoints.Add(Pt);
                     Pt.X = 0.5;
-                    Pt.Y = (double)1;
+                    Pt.Y = 1;
                     polylinePoints.Add(Pt);
                     pl.Points = polylinePoints;
                     rectangleHolder.Children.Add(pl);
@@ -491,17 +489,17 @@ partial class XPSVariables
                     Pt.X = 0;
                     Pt.Y = 0;
                     polylinePoints.Add(Pt);
-                    Pt.X = (double)1;
-                    Pt.Y = (double)1;
+                    Pt.X = 1;
+                    Pt.Y = 1;
                     polylinePoints.Add(Pt);
                     Pt.X = 0.5;
                     Pt.Y = 0.5;
                     polylinePoints.Add(Pt);
-                    Pt.X = (double)1;
+                    Pt.X = 1;
                     Pt.Y = 0;
                     polylinePoints.Add(Pt);
                     Pt.X = 0;
-                    Pt.Y = (double)1;
+                    Pt.Y = 1;
                     polylinePoints.Add(Pt);
                     pl.Points = polylinePoints;
                     rectangleHolder.Children.Add(pl);

@@ -45,16 +45,15 @@ internal class Module1
 	{
 		// Copies the file in 1024-byte chunks until Read returns 0, so an empty file writes
 		// nothing to the stream.
-		int bytesRead = default(int);
-		byte[] buffer = default(byte[]);
+		int bytesRead;
+		byte[] buffer;
 		FileStream fileStream = new FileStream(resFile, FileMode.Open, FileAccess.Read);
 		try
 		{
 			buffer = new byte[1024];
-			bytesRead = 0;
 			while (true)
 			{
-				bytesRead = fileStream.Read(buffer, 0, 1024);
+				bytesRead = fileStream.Read(buffer, 0, buffer.Length);
 				if (bytesRead <= 0)
 				{
 					break;
@@ -221,8 +220,8 @@ internal class Module1
 	/// </summary>
 	internal static void WritePageContent(global::System.Xml.XmlWriter xmlWriter, XpsImage image, int width, int height, int xDPI, int yDPI, int bUseImageDPI)
 	{
-		double imageWidth = (double)width / (double)xDPI * 96;
-		double imageHeight = (double)height / (double)yDPI * 96;
+		double imageWidth = (double)width / xDPI * 96;
+		double imageHeight = (double)height / yDPI * 96;
 		double pageWidth = width;
 		double pageHeight = height;
 		if (bUseImageDPI != 0)
@@ -276,24 +275,12 @@ internal class Module1
 			XpsDocument xpsDocument = new XpsDocument(mergedDocument, FileAccess.Read);
 			try
 			{
-				IEnumerator<DocumentReference> enumerator = xpsDocument.GetFixedDocumentSequence().References.GetEnumerator();
-				try
+				foreach (DocumentReference current in xpsDocument.GetFixedDocumentSequence().References)
 				{
-					while (enumerator.MoveNext())
-					{
-						DocumentReference current = enumerator.Current;
-						DocumentReference documentReference = new DocumentReference();
-						((IUriContext)documentReference).BaseUri = ((IUriContext)current).BaseUri;
-						documentReference.Source = current.Source;
-						seqNew.References.Add(documentReference);
-					}
-				}
-				finally
-				{
-					if (enumerator != null)
-					{
-						enumerator.Dispose();
-					}
+					DocumentReference documentReference = new DocumentReference();
+					((IUriContext)documentReference).BaseUri = ((IUriContext)current).BaseUri;
+					documentReference.Source = current.Source;
+					seqNew.References.Add(documentReference);
 				}
 			}
 			catch

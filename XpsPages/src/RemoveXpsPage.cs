@@ -25,7 +25,6 @@ class RemoveXpsPage : XpsUtility
         {
             XpsDocument fd = new XpsDocument(package);
             IXpsFixedDocumentSequenceReader fds = fd.FixedDocumentSequenceReader;
-            int docCnt = fds.FixedDocuments.Count;
             // Only the first fixed document is edited; pages in any later documents are kept
             // unchanged.
             IXpsFixedDocumentReader reader = fds.FixedDocuments[0];

@@ -52,8 +52,8 @@ class SaveXpsPngPage : XpsUtility
                 if (m_yDPI == 0)
                     m_yDPI = 150;
                 // convert in PIXELS and use image DPI
-                fixedPage.Width = (double)m_imageWidth / (double)m_xDPI * 96;
-                fixedPage.Height = (double)m_imageHeight / (double)m_yDPI * 96;            
+                fixedPage.Width = (double)m_imageWidth / m_xDPI * 96;
+                fixedPage.Height = (double)m_imageHeight / m_yDPI * 96;            
                 xpsImage.Width = fixedPage.Width;
                 xpsImage.Height = fixedPage.Height;
             }
@@ -61,11 +61,11 @@ class SaveXpsPngPage : XpsUtility
             {
                 // Without image DPI, each pixel counts as one 1/96-inch unit, so the page matches the
                 // pixel count.
-                fixedPage.Width = (double)m_imageWidth;
-                fixedPage.Height = (double)m_imageHeight;
+                fixedPage.Width = m_imageWidth;
+                fixedPage.Height = m_imageHeight;
 
-                xpsImage.Width = (double)m_imageWidth;
-                xpsImage.Height = (double)m_imageHeight;
+                xpsImage.Width = m_imageWidth;
+                xpsImage.Height = m_imageHeight;
                 }
         
             // scale the image to full page

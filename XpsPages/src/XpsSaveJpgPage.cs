@@ -30,9 +30,9 @@ class XpsSaveJpgPage : XpsUtility
         XpsImage image = null;
         try
         {
-            IXpsFixedDocumentSequenceWriter fixedDocumentWriter = document.AddFixedDocumentSequence();
-            IXpsFixedDocumentWriter m = fixedDocumentWriter.AddFixedDocument();
-            IXpsFixedPageWriter fixedPageWriter = m.AddFixedPage();
+            IXpsFixedDocumentSequenceWriter sequenceWriter = document.AddFixedDocumentSequence();
+            IXpsFixedDocumentWriter fixedDocumentWriter = sequenceWriter.AddFixedDocument();
+            IXpsFixedPageWriter fixedPageWriter = fixedDocumentWriter.AddFixedPage();
             image = fixedPageWriter.AddImage(XpsImageType.JpegImageType);
             // write the image contents to the fixed page writer's stream
             
@@ -50,8 +50,8 @@ class XpsSaveJpgPage : XpsUtility
             // closes.
             image.Commit();
             fixedPageWriter.Commit();
-            m.Commit();
             fixedDocumentWriter.Commit();
+            sequenceWriter.Commit();
         }
         finally
         {
