@@ -1,5 +1,4 @@
 using global::System;
-using global::System.Collections.Generic;
 using global::System.IO;
 using global::System.Printing;
 using global::System.Windows;
